@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Cloud.Crm.ExactOnline.Model
+{
+    public class Results : List<object>
+    {
+        public Results() { }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Unit4MultiversDatasourceDll.Model
+{
+    public class Organization : NameValuePair<string,string>
+    {
+    }
+}

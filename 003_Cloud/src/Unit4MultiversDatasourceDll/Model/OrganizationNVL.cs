@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Unit4MultiversDatasourceDll.Model
+{
+    public class OrganizationNVL : List<Organization>
+    {
+        public OrganizationNVL() {}
+    }
+}

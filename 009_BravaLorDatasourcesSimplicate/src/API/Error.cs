@@ -1,0 +1,9 @@
+namespace BravaLor.Datasources.Simplicate.API
+{
+    /// <summary>
+    /// Placeholder type for API error entries.
+    /// </summary>
+    public class Error
+    {
+    }
+}

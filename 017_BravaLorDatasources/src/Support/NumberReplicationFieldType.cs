@@ -1,0 +1,11 @@
+namespace BravaLor.Datasources.Support
+{
+    /// <summary>
+    /// The values are fixed codes and must not be renumbered.
+    /// </summary>
+    public enum NumberReplicationFieldType
+    {
+        Custom = 67,
+        Searchfield = 83
+    }
+}
