@@ -36,7 +36,7 @@ namespace Cloud.Crm.ExactOnline
 
             ClientAuthenticationSettings ClientAuthSettings = new ClientAuthenticationSettings(clientId, "", clientSecret);
             this.Settings = new Settings(ServerSettings, ClientAuthSettings);
-            RestRequestBuilder = new ExactOnlineRestRequestBuilder(defaultBaseUri);
+            RestRequestBuilder = new ExactOnlineRestRequestBuilder(baseUri);
 
         }
         #endregion
