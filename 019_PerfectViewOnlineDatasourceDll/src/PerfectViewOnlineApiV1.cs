@@ -42,7 +42,7 @@ namespace PerfectViewOnlineDatasourceDll
             PerfectViewOnlineInstance datasource = new PerfectViewOnlineInstance();
             datasource.OnLog += new LogEventHandler(OnLogPerfectViewOnlineInstance);
             datasource.OnProgress += new ProgressEventHandler(OnProgressPerfectViewOnlineInstance);
-            if (datasource.Connect(this._apikey, this._databaseid, this._userid))
+            if (datasource.Connect(this._apikey, this._databaseid, this._userid, this._apiurl))
             {
                 FireLog("Connect success");
                 resultaat = datasource.DownloadData(aFileName);
@@ -72,7 +72,7 @@ namespace PerfectViewOnlineDatasourceDll
             PerfectViewOnlineInstance datasource = new PerfectViewOnlineInstance();
             datasource.OnLog += new LogEventHandler(OnLogPerfectViewOnlineInstance);
             datasource.OnProgress += new ProgressEventHandler(OnProgressPerfectViewOnlineInstance);
-            if (datasource.Connect(this._apikey, this._databaseid, this._userid))
+            if (datasource.Connect(this._apikey, this._databaseid, this._userid, this._apiurl))
             {
                 FireLog("Connect success");
                 resultaat = datasource.GetCommaTextRecords(aCount);
@@ -133,7 +133,7 @@ namespace PerfectViewOnlineDatasourceDll
 
             PerfectViewOnlineInstance datasource = new PerfectViewOnlineInstance();
             datasource.OnLog += new LogEventHandler(OnLogPerfectViewOnlineInstance);
-            if (datasource.Connect(this._apikey, this._databaseid, this._userid))
+            if (datasource.Connect(this._apikey, this._databaseid, this._userid, this._apiurl))
             {
                 FireLog("Connect success");
             }

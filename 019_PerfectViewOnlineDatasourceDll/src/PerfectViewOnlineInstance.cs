@@ -59,13 +59,14 @@ namespace PerfectViewOnlineDatasourceDll
         /// here as a failed connect. ApiGetVersion serves as the credentials check, and its error
         /// details are logged.
         /// </summary>
-        public bool Connect(string ApiKey, string DatabaseId, string UserId)
+        public bool Connect(string ApiKey, string DatabaseId, string UserId, string ApiUrl)
         {
             try
             {
                 FireLog("Connecting to PerfectView Production API");
 
                 _pvApi = new api.PerfectView();
+                _pvApi.Url = String.IsNullOrEmpty(ApiUrl) ? _applicationApiUrl : ApiUrl;
                 _pvApiCredentials = new api.ApiCredentials();
                 _pvApiCredentials.ApiKey = new Guid(ApiKey);
                 _pvApiCredentials.DatabaseId = new Guid(DatabaseId);
