@@ -1,7 +1,6 @@
 using System;
 
 using BravaLor.Datasources.DelphiComDll;
-using RUS2011Simple = BravaLor.Datasources.RUS2011.RUS2011Simple;
 
 using System.Runtime.InteropServices;
 using BravaLor.Datasources.ActiveCampaign.RUS2015;

@@ -78,7 +78,7 @@ namespace BravaLor.Datasources.ActiveCampaign.RUS2015
             fireProgressInfo(string.Concat("Reading Data from ", _endpointEnumerator.Current.Name), _progress + _endpointProgress, _totalRecords + _endpointTotalRecords);
         }
 
-        protected override IEnumerable<NumberReplicationField> DatasourceAutoCreateFields()
+        protected override IEnumerable<DatasourceField> DatasourceAutoCreateFields()
         {
             
             return createDatasourceFields();
@@ -184,51 +184,51 @@ namespace BravaLor.Datasources.ActiveCampaign.RUS2015
 
         // specialized version of DatasourceBase.createFields
         // as the fields in this specific Datasource are fixed
-        private IEnumerable<NumberReplicationField> createDatasourceFields()
+        private IEnumerable<DatasourceField> createDatasourceFields()
         {
             // creates the fixed fields of this Datasource
-            var fields = new List<NumberReplicationField>();
+            var fields = new List<DatasourceField>();
 
-            fields.Add(new NumberReplicationField()
+            fields.Add(new DatasourceField()
             {
                 Identifier = constIdentifier,
                 FieldLabel = constIdentifier,
-                FieldType = NumberReplicationFieldType.String
+                FieldType = DatasourceFieldType.String
             });
 
-            fields.Add(new NumberReplicationField()
+            fields.Add(new DatasourceField()
             {
                 Identifier = constDisplayName,
                 FieldLabel = constDisplayName,
-                FieldType = NumberReplicationFieldType.MultiLine
+                FieldType = DatasourceFieldType.MultiLine
             });
 
-            fields.Add(new NumberReplicationField()
+            fields.Add(new DatasourceField()
             {
                 Identifier = constPhoneNumber,
                 FieldLabel = constPhoneNumber,
-                FieldType = NumberReplicationFieldType.PhoneNumber
+                FieldType = DatasourceFieldType.PhoneNumber
             });
 
-            fields.Add(new NumberReplicationField()
+            fields.Add(new DatasourceField()
             {
                 Identifier = constPhoneLabel,
                 FieldLabel = constPhoneLabel,
-                FieldType = NumberReplicationFieldType.String
+                FieldType = DatasourceFieldType.String
             });
 
-            fields.Add(new NumberReplicationField()
+            fields.Add(new DatasourceField()
             {
                 Identifier = constType,
                 FieldLabel = constType,
-                FieldType = NumberReplicationFieldType.String
+                FieldType = DatasourceFieldType.String
             });
 
-            fields.Add(new NumberReplicationField()
+            fields.Add(new DatasourceField()
             {
                 Identifier = constPopUpUri,
                 FieldLabel = constPopUpUri,
-                FieldType = NumberReplicationFieldType.String
+                FieldType = DatasourceFieldType.String
             });
 
             return fields;

@@ -29,6 +29,16 @@ namespace BravaLor.Datasources.RUS2015.Support
         [EnumMember(Value = "Country")]
         Country,
         [EnumMember(Value = "Email")]
-        Email
+        Email,
+        [EnumMember(Value = "Url")]
+        Url,
+        // Other names the connectors use for the same kinds.
+        String = Custom,
+        Unknown = Custom,
+        Description = Custom,
+        MultiLine = Custom,
+        Text = Custom,
+        PersonCompanyName = Name,
+        HyperLink = Url
     }
 }

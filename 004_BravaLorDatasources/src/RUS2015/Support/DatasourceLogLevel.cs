@@ -10,6 +10,10 @@ namespace BravaLor.Datasources.RUS2015.Support
         Warning = 2,
         Info = 3,
         Debug = 4,
-        Trace = 5
+        Trace = 5,
+        // Other names the connectors use for the same levels.
+        Normal = Info,
+        Verbose = Trace,
+        Benchmark = Trace
     }
 }
