@@ -24,6 +24,18 @@ public class ExactOnlineTests
     public void WrongRefreshTokenFailsTheTest() => Assert.Equal("Unable to contact Exact Online API.", Api("no-such-token").Test());
 
     [Fact]
+    public void OneObjectServesManyCallsInARow()
+    {
+        // as in the host, which keeps the object: each sign-in must free its connection (Mono keeps 2 per host)
+        var api = Api("eol-refresh-7f3a");
+        for (int i = 0; i < 6; i++)
+        {
+            Assert.Equal("", api.Test());
+            Assert.Contains("Graanhandel Smit", api.RequestData(3));
+        }
+    }
+
+    [Fact]
     public void PreviewTakesAccountsOverPagesAndDivisions()
     {
         string text = Api("eol-refresh-7f3a").RequestData(4);
