@@ -155,7 +155,7 @@ namespace BravaLor.Datasources.DelphiComDll
 
         private void datasource_OnLog(object sender, DatasourceLogEventArgs e)
         {
-            fireLog("[" + e.Level + "]: " + e.Message);
+            fireLog("[" + (LogLevel)e.Level + "]: " + e.Message);
         }
 
         protected void fireLog(String Log)
