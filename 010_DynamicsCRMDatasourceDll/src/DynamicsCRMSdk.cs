@@ -15,6 +15,10 @@ namespace DynamicsCRMDatasourceDll
 
         public event LogEventHandler OnLog;
 
+        bool _connected = false;
+        int _exportindex = -1;
+        int _recordcount = -1;
+
         private string _username = "";
         private string _password = "";
         private string _serviceurl = "";
@@ -32,6 +36,10 @@ namespace DynamicsCRMDatasourceDll
         #endregion constructor/destructor
 
         #region methods
+
+        public bool Connected { get { return _connected; } }
+        public int ExportIndex { get { return _exportindex; } }
+        public int RecordCount { get { return _recordcount; } }
 
         public bool ExportData(string aFileName)
         {
