@@ -8,7 +8,7 @@ namespace BravaLor.Datasources.DelphiComDll
     /// <summary>
     /// Provides a wrapper to use from within Delphi to access the functions provided by a Datasource
     /// </summary>
-    public class DatasourceDelphiComDll
+    public abstract class DatasourceDelphiComDll : Interface.IDatasourceDelphiComDll
     {
         public delegate void DatasourceDelphiComDllProgressEventHandler(int ExportIndex, int RecordCount);
 
@@ -19,7 +19,12 @@ namespace BravaLor.Datasources.DelphiComDll
 
         public event DatasourceDelphiComDllLogEventHandler OnLog;
 
-        protected string settings;
+        protected string JsonSettings;
+
+        public abstract bool ExportData(string aFileName);
+        public abstract string RequestData(int aCount);
+        public abstract void SetSettings(string aSettings);
+        public abstract string Test();
 
 
         /// <summary>

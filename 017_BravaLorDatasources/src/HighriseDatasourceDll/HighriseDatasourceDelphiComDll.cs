@@ -25,7 +25,7 @@ namespace HighriseDatasourceDll
     [ClassInterface(ClassInterfaceType.None)]
     public class HighriseDatasourceDelphiComDll : DatasourceDelphiComDll, IDatasourceDelphiComDll
     {
-        public bool ExportData(string aFileName)
+        public override bool ExportData(string aFileName)
         {
             try
             {
@@ -35,7 +35,7 @@ namespace HighriseDatasourceDll
 
                 // Each export builds a new datasource from the current settings, so paging always
                 // starts from the first page.
-                var datasource = new Highrise.HighriseApiDatasource(this.settings);
+                var datasource = new Highrise.HighriseApiDatasource(this.JsonSettings);
                 datasource.OnLog += new Datasource.DatasourceLogEventHandler(datasource_OnLog);
                 datasource.OnProgress += new Datasource.DatasourceProgressEventHandler(datasource_OnProgress);
 
@@ -54,7 +54,7 @@ namespace HighriseDatasourceDll
             }
         }
 
-        public string RequestData(int aCount)
+        public override string RequestData(int aCount)
         {
             try
             {
@@ -64,7 +64,7 @@ namespace HighriseDatasourceDll
 
                 // Each preview starts a new datasource, so repeated calls return the same first
                 // records.
-                var datasource = new Highrise.HighriseApiDatasource(this.settings);
+                var datasource = new Highrise.HighriseApiDatasource(this.JsonSettings);
                 datasource.OnLog += new Datasource.DatasourceLogEventHandler(datasource_OnLog);
                 datasource.OnProgress += new Datasource.DatasourceProgressEventHandler(datasource_OnProgress);
 
@@ -85,7 +85,7 @@ namespace HighriseDatasourceDll
             }
         }
 
-        public void SetSettings(string aSettings)
+        public override void SetSettings(string aSettings)
         {
             this.fireLog("SetSettings");
 
@@ -123,7 +123,7 @@ namespace HighriseDatasourceDll
                     Uri = uri
                 };
 
-                this.settings = JsonConvert.SerializeObject(sett);
+                this.JsonSettings = JsonConvert.SerializeObject(sett);
                 this.fireLog("json settings created");
 
             }
@@ -136,14 +136,14 @@ namespace HighriseDatasourceDll
         /// <summary>
         /// Returns an empty string on success, otherwise a message to show the user.
         /// </summary>
-        public string Test()
+        public override string Test()
         {
             string result = String.Empty;
             try
             {
                 this.fireLog("Test");
 
-                var datasource = new Highrise.HighriseApiDatasource(this.settings);
+                var datasource = new Highrise.HighriseApiDatasource(this.JsonSettings);
                 datasource.OnLog += new Datasource.DatasourceLogEventHandler(datasource_OnLog);
 
                 datasource.Test();

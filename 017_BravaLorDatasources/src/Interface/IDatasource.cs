@@ -8,7 +8,7 @@ namespace BravaLor.Datasources.Interface
     public interface IDatasource
     {
         void Test();
-        string Preview(int Count = 100);
-        IEnumerable<string> ToFiles(string Path, string Name, int RecordsPerFile);
+        string DelphiComDllPreview(int Count);
+        bool DelphiComDllToFile(string FileName);
     }
 }

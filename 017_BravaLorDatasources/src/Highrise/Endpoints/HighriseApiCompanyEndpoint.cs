@@ -98,9 +98,9 @@ namespace BravaLor.Datasources.Highrise.Endpoints
                 unprocessedCount = _unprocessedRecords.Count();
                 fireLog(LogLevel.Debug, "Unprocessed records: " + _unprocessedRecords.Count);
 
-                // HasNext turns false only when the buffer is empty after a call, so a call can
-                // return fewer records than asked, including none.
-                if (unprocessedCount == 0)
+                // HasNext turns false only when the buffer is empty after the last page was read, so
+                // a call can return fewer records than asked, including none.
+                if (unprocessedCount == 0 && _isFinished)
                 {
                     fireLog(LogLevel.Trace, "HasNext() = false");
                     _hasNext = false;

@@ -62,7 +62,8 @@ namespace BravaLor.Datasources.Highrise.Endpoints
             var uriBuilder = new UriBuilder(_baseUri);
             uriBuilder.Scheme = "https";
             uriBuilder.Port = 443;
-            uriBuilder.Path = apiXmlPage;
+            uriBuilder.Path = apiXmlPage.Split('?')[0];
+            uriBuilder.Query = apiXmlPage.Contains("?") ? apiXmlPage.Split('?')[1] : string.Empty;
 
             fireLog(Support.LogLevel.Trace, "Build valid URI and force to connect via https port 443 as: " + uriBuilder.ToString());
 
