@@ -87,10 +87,12 @@ namespace BravaLor.Datasources.Carerix.RUS2015
 
                     fireLog(DatasourceLogLevel.Verbose, $"Response from json API: {json}");
                     var jsonToken = JToken.Parse(json);
-                    // A page holding a single element converts to an object rather than an array,
-                    // and the caller only consumes arrays; a missing "array" node makes this
-                    // indexer throw.
-                    return jsonToken["array"][endpointApiRequest];
+                    // A page holding a single element converts to an object and an empty page
+                    // (<array/>) to null: both are handed on as an array, as the caller reads them.
+                    // A missing "array" node still makes this indexer throw.
+                    if (jsonToken["array"].Type == JTokenType.Null) { return new JArray(); }
+                    var items = jsonToken["array"][endpointApiRequest];
+                    return items == null || items.Type == JTokenType.Array ? items : new JArray(items);
                 }
             }
             catch (WebException ex)

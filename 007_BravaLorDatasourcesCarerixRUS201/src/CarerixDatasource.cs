@@ -153,6 +153,7 @@ namespace BravaLor.Datasources.Carerix.RUS2015
                 JToken PhLable = phoneLabel;
                 var FirstName = contact["firstName"];
                 var LastName = contact["lastName"];
+                var Name = contact["name"];
 
                 if (Id != null) { Identifier = Id.Value<string>(); }
                 if (PhNumber != null) { PhoneNumber = PhNumber.Value<string>(); }
@@ -165,11 +166,11 @@ namespace BravaLor.Datasources.Carerix.RUS2015
                 }
 
 
-                // Company rows are requested without first or last name, so DisplayName stays null
-                // for them.
+                // Company rows are requested with "name" instead of first and last name.
                 if (FirstName != null && LastName != null) { DisplayName = FirstName.Value<string>() + " " + LastName.Value<string>(); }
                 else if (LastName != null) { DisplayName += LastName.Value<string>(); }
                 else if (FirstName != null) { DisplayName += FirstName.Value<string>(); }
+                else if (Name != null) { DisplayName = Name.Value<string>(); }
 
                 // Type holds the endpoint display name, such as "Companies".
                 Type = endpointName;

@@ -171,8 +171,8 @@ namespace BravaLor.Datasources.Carerix.RUS2015
                 var apiData = GetApiData(endpoint.ApiRequest, startIndex, maxResults, settings.AuthenticationHeader);
                 if (apiData != null)
                 {
-                    // A response that is not an array is skipped without ending the download, so
-                    // the loop requests the same start index again.
+                    // GetApiData hands every page on as an array; anything else would be skipped
+                    // without ending the download.
                     if (apiData.Type == JTokenType.Array)
                     {
                         IEnumerable<JToken> items = apiData;
