@@ -47,15 +47,15 @@ namespace QuareBex
         {
             try
             {
-                // With a null total this comparison is false and paging continues.
-                if (aIndex >= aTotal)
+                // GetTotal must have filled uriList first; if it did not, this throws and the
+                // outer catch marks the import as failed.
+                if (resultCounter == uriList.Count)
                 {
                     return false;
                 }
 
-                // GetTotal must have filled uriList first; if it did not, this throws and the
-                // outer catch marks the import as failed.
-                if (resultCounter == uriList.Count)
+                // With a null total this comparison is false and paging continues.
+                if (aIndex >= aTotal)
                 {
                     return false;
                 }
@@ -119,22 +119,19 @@ namespace QuareBex
                                                                     secondaryPhone,
                                                                     mobilePhone));
                                             aIndex++;
-
-                                            // Returning before resultCounter++ means the next call
-                                            // reads this same page again from its first contact,
-                                            // so rows already added are produced twice.
-                                            if (aList.Count >= aRequestSize)
-                                            {
-                                                return true;
-                                            }
                                         }
                                     }
                                 }
                             }
                         }
 
-                        // The page is advanced only once all of its contacts have been read.
+                        // The page is advanced only once all of its contacts have been read,
+                        // so a portion may hold more than aRequestSize rows.
                         resultCounter++;
+                        if (aList.Count >= aRequestSize)
+                        {
+                            return true;
+                        }
 
                     } while (resultCounter != uriList.Count);
 

@@ -1,5 +1,3 @@
-using VELVOVIK2017DatasourceBase;
-
 namespace RenraBex
 {
     /// <summary>

@@ -46,7 +46,7 @@ namespace RenraBex
                 while (aList.Count < aRequestSize && !mAccountsDone)
                 {
                     AddDatasourceRowsAccounts(aList);
-                    FireProgressInfoEvent(TDatasourceStatusEnum.import, mAccountsIndex + mContactsIndex + mLeadsIndex, aTotal);
+                    FireProgressInfoEvent(TDatasourceStatusEnum.Import, mAccountsIndex + mContactsIndex + mLeadsIndex, aTotal);
                     if (mAccountsDone) FireLogEvent(TDatasourceLogLevelEnum.info, $"Dynamics365 accounts query finished with {mAccountsIndex} items");
                 };
             }
@@ -71,7 +71,7 @@ namespace RenraBex
                 while (aList.Count < aRequestSize && !mContactsDone)
                 {
                     AddDatasourceRowsContacts(aList);
-                    FireProgressInfoEvent(TDatasourceStatusEnum.import, mAccountsIndex + mContactsIndex + mLeadsIndex, aTotal);
+                    FireProgressInfoEvent(TDatasourceStatusEnum.Import, mAccountsIndex + mContactsIndex + mLeadsIndex, aTotal);
                     if (mContactsDone) FireLogEvent(TDatasourceLogLevelEnum.info, $"Dynamics365 contacts query finished with {mContactsIndex} items");
                 }
             }
@@ -94,7 +94,7 @@ namespace RenraBex
                 while (aList.Count < aRequestSize && !mLeadsDone)
                 {
                     AddDatasourceRowsLeads(aList);
-                    FireProgressInfoEvent(TDatasourceStatusEnum.import, mAccountsIndex + mContactsIndex + mLeadsIndex, aTotal);
+                    FireProgressInfoEvent(TDatasourceStatusEnum.Import, mAccountsIndex + mContactsIndex + mLeadsIndex, aTotal);
                     if (mLeadsDone) FireLogEvent(TDatasourceLogLevelEnum.info, $"Dynamics365 leads query finished with {mLeadsIndex} items");
                 }
             }

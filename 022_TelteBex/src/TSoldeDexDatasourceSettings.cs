@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using VELVOVIK2017DatasourceBase;
 
 namespace TelteBex {
     /// <summary>
