@@ -4,9 +4,10 @@ Replaces the API hosts ws-eu1.brightpearl.com / ws-use.brightpearl.com. Checks t
 brightpearl-app-ref and brightpearl-account-token headers against data "brightpearl"
 (401 otherwise). OPTIONS .../contact-service/contact/ lists the GET URIs, each an id range
 of up to "pageSize" contacts; GET .../contact-service/contact/A-B returns the contacts
-whose id lies in A..B.
+whose id lies in A..B, after "delay" seconds (a slow service, for a cancel).
 """
 import re
+import time
 from server import reply
 
 HOSTS = ("ws-eu1.brightpearl.com", "ws-use.brightpearl.com")
@@ -30,5 +31,6 @@ def handle(req):
         return reply({"response": {"getUris": uris}})
     if req.method == "GET" and m.group(2) is not None:
         low, high = int(m.group(2)), int(m.group(3))
+        time.sleep(data.get("delay", 0))
         return reply({"response": [c for c in contacts if low <= c["contactId"] <= high]})
     return reply({"errors": [{"code": "CMNC-001", "message": "Method not allowed"}]}, 405)
