@@ -192,4 +192,48 @@ public class BackendTests
         Assert.Equal(6, total);
         Assert.Equal(new[] { "101", "102", "104", "105", "106", "107" }, ids);
     }
+
+    const string ActiveCampaign = "{\"AccountUrl\":\"https://localhost\",\"ApiKey\":\"ac-7f3e9b21\"}";
+
+    [Fact]
+    public void Legacy_ActiveCampaign_Export_FirstAllNew_SecondOnlyChanges()
+    {
+        string hashFile = HashFile("ac-delta");
+        string export = Export("ac-delta", ActiveCampaign).Replace("Brightpearl", "ActiveCampaign");
+        try
+        {
+            using (var start = new Start())
+            {
+                var first = start.Send(export, "Completed", "Failed");
+                Assert.Equal(20, (int)Events(first, "Completed").Single()["TotalCount"]);
+                Assert.Equal(20, AddedIds(first).Count);
+                Assert.Equal(20, File.ReadAllLines(hashFile).Length);
+
+                // 102 leaves, 103 gets another number
+                var data = JObject.Parse(StubServer.Data("activecampaign"));
+                var contacts = (JArray)data["activecampaign"]["contacts"];
+                contacts.Where(c => (string)c["id"] == "102").Single().Remove();
+                contacts.Where(c => (string)c["id"] == "103").Single()["phone"] = "+31 20 555 1333";
+                StubServer.SetData(data.ToString());
+                var second = start.Send(export, "Completed", "Failed");
+                Assert.Equal(new[] { "103" }, AddedIds(second));
+                Assert.Equal(2, Events(second, "DeleteData").Single()["Data"].Count());
+                Assert.Equal(19, File.ReadAllLines(hashFile).Length);
+            }
+        }
+        finally
+        {
+            StubServer.SetData(StubServer.Data("activecampaign"));
+        }
+    }
+
+    [Fact]
+    public void Legacy_ActiveCampaign_GetData()
+    {
+        using (var start = new Start())
+        {
+            var result = Events(start.Send("getdata {\"DatasourceType\":\"ActiveCampaign\",\"ReturnSize\":3,\"DatasourceSettings\":" + ActiveCampaign + "}", "GetDataResult"), "GetDataResult").Single();
+            Assert.Equal(new[] { "101", "102", "103" }, result["GetDataResult"]["Data"].Select(r => (string)r["Identifier"]));
+        }
+    }
 }
