@@ -55,7 +55,7 @@ namespace BravaLor.Datasources.Afas.RUS2015
                     var connectorSettings = JsonConvert.DeserializeObject<AfasGetInfoConnectors>(JsonDatasourceGetInfoRequest).Settings;
 
                     // Set endpoint connector (list of endpoints or endpoint is the same to this datasource)
-                    InitializeConnector(new AfasEndpointConnector(this.settings));
+                    InitializeConnector(new AfasEndpointConnector(connectorSettings));
 
                     // provide all connectors as endpoints
                     return Endpoints();

@@ -208,7 +208,7 @@ namespace BravaLor.Datasources.PipelineDeals.RUS2015
                 _pageOffset++;
                 _progress += data.Count();
 
-                fireProgress("Downloaded from PipelineDeals API", _progress, totalResults);
+                fireProgressInfo("Downloaded from PipelineDeals API", _progress, totalResults);
                 _unprocessedData.AddRange(data);
             }
 

@@ -79,11 +79,12 @@ namespace BravaLor.Datasources.Simplicate.RUS2015
 
         protected override IEnumerable<object> DatasourceReadNextData(int Portion)
         {
-            return ReadNextDataFromSimplicate(Portion);
+            var data = ReadNextDataFromSimplicate(Portion);
+            FinishedReading = FinishedReadingEndpoint;
+            return data;
         }
         protected override void DatasourceFinalize()
         {
-            throw new NotSupportedException();
         }
 
         /// <summary>
