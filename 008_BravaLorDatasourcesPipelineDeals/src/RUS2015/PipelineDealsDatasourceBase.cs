@@ -44,7 +44,7 @@ namespace BravaLor.Datasources.PipelineDeals.RUS2015
 
         #region Overrides
         protected abstract override string DatasourceInitialize(string JsonDatasourceSettings);
-        protected abstract override IEnumerable<NumberReplicationField> DatasourceAutoCreateFields();
+        protected abstract override IEnumerable<DatasourceField> DatasourceAutoCreateFields();
         protected abstract override int DatasourceGetTotalRecords();
         protected abstract override void DatasourcePrepareForRead();
         protected abstract override IEnumerable<object> DatasourceReadNextData(int Portion);

@@ -111,7 +111,7 @@ namespace BravaLor.Datasources.PipelineDeals.RUS2015
             return JsonConvert.SerializeObject(_settings);
         }
 
-        protected override IEnumerable<NumberReplicationField> DatasourceAutoCreateFields()
+        protected override IEnumerable<DatasourceField> DatasourceAutoCreateFields()
         {
             return createDatasourceFields();
         }
@@ -186,7 +186,9 @@ namespace BravaLor.Datasources.PipelineDeals.RUS2015
             int count = _data.Count();
             int take = Portion;
             // Before the end, take stays Portion, which the loop guarantees is available in _data.
-            if (FinishedReading && count < Portion)
+            // Reading finishes only once the last endpoint is read and the buffer empties in this call.
+            FinishedReading = FinishedReadingEndpoint && count <= Portion;
+            if (FinishedReading)
             {
                 take = count;
             }
@@ -216,45 +218,45 @@ namespace BravaLor.Datasources.PipelineDeals.RUS2015
         /// <summary>
         /// Field identifiers match the record property names.
         /// </summary>
-        private IEnumerable<NumberReplicationField> createDatasourceFields()
+        private IEnumerable<DatasourceField> createDatasourceFields()
         {
-            return new List<NumberReplicationField>() 
+            return new List<DatasourceField>() 
             {
-                new NumberReplicationField
+                new DatasourceField
                 {
                     Identifier = constIdentifier,
                     FieldLabel = constIdentifier,
-                    FieldType = NumberReplicationFieldType.Text
+                    FieldType = DatasourceFieldType.Text
                 },
-                new NumberReplicationField
+                new DatasourceField
                 {
                     Identifier = constDisplayName,
                     FieldLabel = constDisplayName,
-                    FieldType = NumberReplicationFieldType.Text
+                    FieldType = DatasourceFieldType.Text
                 },
-                new NumberReplicationField
+                new DatasourceField
                 {
                     Identifier = constType,
                     FieldLabel = constType,
-                    FieldType = NumberReplicationFieldType.Text
+                    FieldType = DatasourceFieldType.Text
                 },
-                new NumberReplicationField
+                new DatasourceField
                 {
                     Identifier = constPhoneNumber,
                     FieldLabel = constPhoneNumber,
-                    FieldType = NumberReplicationFieldType.PhoneNumber
+                    FieldType = DatasourceFieldType.PhoneNumber
                 },
-                new NumberReplicationField
+                new DatasourceField
                 {
                     Identifier = constPhoneLabel,
                     FieldLabel = constPhoneLabel,
-                    FieldType = NumberReplicationFieldType.Text
+                    FieldType = DatasourceFieldType.Text
                 },
-                new NumberReplicationField
+                new DatasourceField
                 {
                     Identifier = constPopUpUri,
                     FieldLabel = constPopUpUri,
-                    FieldType = NumberReplicationFieldType.Text
+                    FieldType = DatasourceFieldType.Text
                 }
             };
         }

@@ -1,5 +1,4 @@
 using BravaLor.Datasources.RUS2015.Support;
-using BravaLor.Datasources.RUS2015.Support.Attributes;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

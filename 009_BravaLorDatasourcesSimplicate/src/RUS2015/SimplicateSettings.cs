@@ -1,4 +1,3 @@
-using BravaLor.Datasources.RUS2015.Support.Attributes;
 using BravaLor.Datasources.RUS2015.Support;
 
 namespace BravaLor.Datasources.Simplicate.RUS2015

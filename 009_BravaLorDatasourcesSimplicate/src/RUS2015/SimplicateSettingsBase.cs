@@ -1,4 +1,3 @@
-using BravaLor.Datasources.RUS2015.Support.Attributes;
 
 namespace BravaLor.Datasources.Simplicate.RUS2015
 {

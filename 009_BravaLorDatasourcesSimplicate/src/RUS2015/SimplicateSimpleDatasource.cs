@@ -1,6 +1,5 @@
 using BravaLor.Datasources.RUS2015.Events;
 using BravaLor.Datasources.RUS2015.Support;
-using BravaLor.Datasources.RUS2015.Support.Attributes;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
