@@ -152,6 +152,7 @@ public class BackendTests
                 Assert.Equal("bp-cancel", (string)tasks.Single()["IntegrationGuid"]);
                 var cancel = start.Send("cancel {\"IntegrationGuid\":\"bp-cancel\"}", "Cancelled", "Completed", "Failed");
                 Assert.Single(Events(cancel, "Cancelling"));
+                Assert.Empty(Events(cancel, "AddData"));
                 Assert.StartsWith("Cancelled ", cancel.Last());
                 Assert.False(File.Exists(hashFile));
             }

@@ -129,7 +129,7 @@ namespace BravaLor.Datasource2
         {
           List<string[]> lList = new List<string[]>();
           lMore = AddDatasourceRows(ref lIndex, aPortionSize, lTotal, lList);
-          if (Failed)
+          if (Failed || mCancelled)
           {
             break;
           }
