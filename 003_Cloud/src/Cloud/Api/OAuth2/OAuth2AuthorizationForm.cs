@@ -41,6 +41,7 @@ namespace Cloud.Api.OAuth2
             };
 
             Controls.AddRange(new Control[] { urlLabel, _url, redirectLabel, _redirect, ok, cancel });
+            ActiveControl = _redirect;
             AcceptButton = ok;
             CancelButton = cancel;
         }
