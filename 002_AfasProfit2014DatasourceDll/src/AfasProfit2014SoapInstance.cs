@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Web.Services;
 using System.Web.Services.Protocols;
-using AfasProfit2014DatasourceDll.profitgetconnector;
+using AfasOnlineDatasourceDll.nl.afasonline.profitweb;
 using System.IO;
 using System.Net;
 using System.Xml;
