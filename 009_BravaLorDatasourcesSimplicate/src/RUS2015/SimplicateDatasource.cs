@@ -1,5 +1,4 @@
 using BravaLor.Datasources.RUS2015.Support;
-using BravaLor.Datasources.RUS2015.Support.Attributes;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -79,11 +78,12 @@ namespace BravaLor.Datasources.Simplicate.RUS2015
 
         protected override IEnumerable<object> DatasourceReadNextData(int Portion)
         {
-            return ReadNextDataFromSimplicate(Portion);
+            var data = ReadNextDataFromSimplicate(Portion);
+            FinishedReading = FinishedReadingEndpoint;
+            return data;
         }
         protected override void DatasourceFinalize()
         {
-            throw new NotSupportedException();
         }
 
         /// <summary>
