@@ -280,8 +280,8 @@ namespace VELVOVIK2017DatasourceFuse5 {
     }
 
     /// <summary>
-    /// Asks for one record just to read the "total" field; on any error 0 is returned, so accounts
-    /// are then skipped.
+    /// Asks for one record just to read the "total" field; on any error the pull is marked Failed
+    /// and 0 is returned.
     /// </summary>
     protected int DatasourceRowsAccountsTotal() {
       try {
@@ -292,6 +292,7 @@ namespace VELVOVIK2017DatasourceFuse5 {
         return lResult;
       } catch (Exception ex) {
         FireLogEvent(TDatasourceLogLevelEnum.Error, "Requesting total accounts raised exception: ex=" + ex.Message);
+        Failed = true;
         return 0;
       }
     }
@@ -305,6 +306,7 @@ namespace VELVOVIK2017DatasourceFuse5 {
         return lResult;
       } catch (Exception ex) {
         FireLogEvent(TDatasourceLogLevelEnum.Error, "Requesting total contacts raised exception: ex=" + ex.Message);
+        Failed = true;
         return 0;
       }
     }
@@ -318,6 +320,7 @@ namespace VELVOVIK2017DatasourceFuse5 {
         return lResult;
       } catch (Exception ex) {
         FireLogEvent(TDatasourceLogLevelEnum.Error, "Requesting total leads raised exception: ex=" + ex.Message);
+        Failed = true;
         return 0;
       }
     }

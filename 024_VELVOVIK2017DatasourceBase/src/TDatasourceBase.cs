@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using BravaLor.GeneralLib;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -67,6 +68,22 @@ namespace BravaLor.Datasource2
     protected void AddDatasourceField(TDatasourceField aField)
     {
       mFields.Add(aField);
+    }
+
+    /// <summary>
+    /// The number in international form ("+49895550501"), read with the dialling rules of the
+    /// machine user's country; "" when it can't be put in that form.
+    /// </summary>
+    protected string NumberwizardInternationalFormat(string aNumber)
+    {
+      try
+      {
+        return new NumberWizard(NumberWizardSupport.GetUserCountryCode(), "").InternationalFormat(aNumber);
+      }
+      catch (Exception)
+      {
+        return "";
+      }
     }
 
     protected void FireLogEvent(TDatasourceLogLevelEnum aLevel, string aMessage)
