@@ -262,6 +262,7 @@ namespace Cloud.Api.OAuth2.Authentication
                             var str = response.GetResponseStream();
                             var sr = new StreamReader(str);
                             var data = sr.ReadToEnd();
+                            response.Close();
                             var result = Newtonsoft.Json.JsonConvert.DeserializeObject<AuthenticationResult>(data);
                             // The exchange result is stored and the event raised from the response
                             // thread, not from the caller's thread.
@@ -276,6 +277,7 @@ namespace Cloud.Api.OAuth2.Authentication
                                 var str = ex.Response.GetResponseStream();
                                 var sr = new StreamReader(str);
                                 sr.ReadToEnd();
+                                ex.Response.Close();
                             }
                         }
                     }, request);
@@ -348,6 +350,7 @@ namespace Cloud.Api.OAuth2.Authentication
                             var str = response.GetResponseStream();
                             var sr = new StreamReader(str);
                             var data = sr.ReadToEnd();
+                            response.Close();
                             // The new result replaces the old one completely, including its
                             // refresh token.
                             _authenticationResult = Newtonsoft.Json.JsonConvert.DeserializeObject<AuthenticationResult>(data);
@@ -359,6 +362,7 @@ namespace Cloud.Api.OAuth2.Authentication
                                 var str = ex.Response.GetResponseStream();
                                 var sr = new StreamReader(str);
                                 sr.ReadToEnd();
+                                ex.Response.Close();
                             }
                             // A failed refresh raises the event with null args, which clears the
                             // flag but leaves queued callbacks unserved.
