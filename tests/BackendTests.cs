@@ -235,6 +235,8 @@ public class BackendTests
         {
             var result = Events(start.Send("getdata {\"DatasourceType\":\"ActiveCampaign\",\"ReturnSize\":3,\"DatasourceSettings\":" + ActiveCampaign + "}", "GetDataResult"), "GetDataResult").Single();
             Assert.Equal(new[] { "101", "102", "103" }, result["GetDataResult"]["Data"].Select(r => (string)r["Identifier"]));
+            var fields = JArray.Parse((string)result["GetDataResult"]["JsonDatasourceFields"]);
+            Assert.Equal(new[] { "Custom field", "Custom field", "Phone number" }, fields.Take(3).Select(f => (string)f["FieldType"]));
         }
     }
 }

@@ -272,12 +272,12 @@ namespace BravaLor.Datasources.Carerix.RUS2015
             string TYPE = "Type";
 
             var fields = new List<DatasourceField>();
-            fields.Add(new DatasourceField() { Identifier = IDENTIFIER, FieldLabel = IDENTIFIER, FieldType = DatasourceFieldType.String });
+            fields.Add(new DatasourceField() { Identifier = IDENTIFIER, FieldLabel = IDENTIFIER, FieldType = DatasourceFieldType.Custom });
             fields.Add(new DatasourceField() { Identifier = DISPLAYNAME, FieldLabel = DISPLAYNAME, FieldType = DatasourceFieldType.Name });
             fields.Add(new DatasourceField() { Identifier = PHONENUMBER, FieldLabel = PHONENUMBER, FieldType = DatasourceFieldType.PhoneNumber });
-            fields.Add(new DatasourceField() { Identifier = PHONELABEL, FieldLabel = PHONELABEL, FieldType = DatasourceFieldType.String });
-            fields.Add(new DatasourceField() { Identifier = POPURL, FieldLabel = POPURL, FieldType = DatasourceFieldType.HyperLink });
-            fields.Add(new DatasourceField() { Identifier = TYPE, FieldLabel = TYPE, FieldType = DatasourceFieldType.String });
+            fields.Add(new DatasourceField() { Identifier = PHONELABEL, FieldLabel = PHONELABEL, FieldType = DatasourceFieldType.Custom });
+            fields.Add(new DatasourceField() { Identifier = POPURL, FieldLabel = POPURL, FieldType = DatasourceFieldType.Url });
+            fields.Add(new DatasourceField() { Identifier = TYPE, FieldLabel = TYPE, FieldType = DatasourceFieldType.Custom });
             return fields;
         }
     }

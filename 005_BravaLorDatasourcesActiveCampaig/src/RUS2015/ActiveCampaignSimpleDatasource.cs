@@ -193,14 +193,14 @@ namespace BravaLor.Datasources.ActiveCampaign.RUS2015
             {
                 Identifier = constIdentifier,
                 FieldLabel = constIdentifier,
-                FieldType = DatasourceFieldType.String
+                FieldType = DatasourceFieldType.Custom
             });
 
             fields.Add(new DatasourceField()
             {
                 Identifier = constDisplayName,
                 FieldLabel = constDisplayName,
-                FieldType = DatasourceFieldType.MultiLine
+                FieldType = DatasourceFieldType.Custom
             });
 
             fields.Add(new DatasourceField()
@@ -214,21 +214,21 @@ namespace BravaLor.Datasources.ActiveCampaign.RUS2015
             {
                 Identifier = constPhoneLabel,
                 FieldLabel = constPhoneLabel,
-                FieldType = DatasourceFieldType.String
+                FieldType = DatasourceFieldType.Custom
             });
 
             fields.Add(new DatasourceField()
             {
                 Identifier = constType,
                 FieldLabel = constType,
-                FieldType = DatasourceFieldType.String
+                FieldType = DatasourceFieldType.Custom
             });
 
             fields.Add(new DatasourceField()
             {
                 Identifier = constPopUpUri,
                 FieldLabel = constPopUpUri,
-                FieldType = DatasourceFieldType.String
+                FieldType = DatasourceFieldType.Custom
             });
 
             return fields;

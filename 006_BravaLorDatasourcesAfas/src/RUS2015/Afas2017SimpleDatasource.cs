@@ -30,12 +30,12 @@ namespace BravaLor.Datasources.Afas.RUS2015
             // Return only the fields usable for this datasource. Modify if needed.
             return new List<DatasourceField>()
             {
-                new DatasourceField() { Identifier = "Identifier" , FieldLabel="Identifier", FieldType= DatasourceFieldType.String },
-                new DatasourceField() { Identifier = "DisplayName" , FieldLabel="DisplayName", FieldType= DatasourceFieldType.PersonCompanyName },
+                new DatasourceField() { Identifier = "Identifier" , FieldLabel="Identifier", FieldType= DatasourceFieldType.Custom },
+                new DatasourceField() { Identifier = "DisplayName" , FieldLabel="DisplayName", FieldType= DatasourceFieldType.Name },
                 new DatasourceField() { Identifier = "PhoneNumber" , FieldLabel="PhoneNumber", FieldType= DatasourceFieldType.PhoneNumber },
-                new DatasourceField() { Identifier = "PhoneLabel" , FieldLabel="PhoneLabel", FieldType= DatasourceFieldType.String },
-                new DatasourceField() { Identifier = "Type" , FieldLabel="Type", FieldType= DatasourceFieldType.String },
-                new DatasourceField() { Identifier = "PopUpUri" , FieldLabel="PopUpUri", FieldType= DatasourceFieldType.String }
+                new DatasourceField() { Identifier = "PhoneLabel" , FieldLabel="PhoneLabel", FieldType= DatasourceFieldType.Custom },
+                new DatasourceField() { Identifier = "Type" , FieldLabel="Type", FieldType= DatasourceFieldType.Custom },
+                new DatasourceField() { Identifier = "PopUpUri" , FieldLabel="PopUpUri", FieldType= DatasourceFieldType.Custom }
             };
         }
 

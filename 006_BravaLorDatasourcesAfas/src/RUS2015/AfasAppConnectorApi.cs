@@ -134,7 +134,7 @@ namespace BravaLor.Datasources.Afas.RUS2015
             if (requestedFields != null && requestedFields.Type==JTokenType.Array)
                 foreach (var field in requestedFields)
                 {
-                    var fieldType = DatasourceFieldType.String;
+                    var fieldType = DatasourceFieldType.Custom;
                     // Only the fixed export column ids are typed as phone numbers; every other
                     // field stays String.
                     if (isPhoneNumberFieldFromStandardExport(field["id"].ToString()))

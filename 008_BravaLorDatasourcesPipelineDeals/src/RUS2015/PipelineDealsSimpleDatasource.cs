@@ -226,19 +226,19 @@ namespace BravaLor.Datasources.PipelineDeals.RUS2015
                 {
                     Identifier = constIdentifier,
                     FieldLabel = constIdentifier,
-                    FieldType = DatasourceFieldType.Text
+                    FieldType = DatasourceFieldType.Custom
                 },
                 new DatasourceField
                 {
                     Identifier = constDisplayName,
                     FieldLabel = constDisplayName,
-                    FieldType = DatasourceFieldType.Text
+                    FieldType = DatasourceFieldType.Custom
                 },
                 new DatasourceField
                 {
                     Identifier = constType,
                     FieldLabel = constType,
-                    FieldType = DatasourceFieldType.Text
+                    FieldType = DatasourceFieldType.Custom
                 },
                 new DatasourceField
                 {
@@ -250,13 +250,13 @@ namespace BravaLor.Datasources.PipelineDeals.RUS2015
                 {
                     Identifier = constPhoneLabel,
                     FieldLabel = constPhoneLabel,
-                    FieldType = DatasourceFieldType.Text
+                    FieldType = DatasourceFieldType.Custom
                 },
                 new DatasourceField
                 {
                     Identifier = constPopUpUri,
                     FieldLabel = constPopUpUri,
-                    FieldType = DatasourceFieldType.Text
+                    FieldType = DatasourceFieldType.Custom
                 }
             };
         }

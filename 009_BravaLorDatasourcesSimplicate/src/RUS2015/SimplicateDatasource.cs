@@ -121,7 +121,7 @@ namespace BravaLor.Datasources.Simplicate.RUS2015
                     {
                         Identifier = jp.Name,
                         FieldLabel = jp.Name,
-                        FieldType = DatasourceFieldType.Unknown
+                        FieldType = DatasourceFieldType.Custom
                     };
                     // Check if property contains phonenumber
                     if (propertyIsPhoneNumber(jp.Name, Data))

@@ -323,13 +323,13 @@ namespace BravaLor.Datasources.Simplicate.RUS2015
             {
                 Identifier = SimplicateSimpleDatasource.constIdentifier,
                 FieldLabel = SimplicateSimpleDatasource.constIdentifier,
-                FieldType = DatasourceFieldType.Unknown
+                FieldType = DatasourceFieldType.Custom
             });
             SimplDatasourceFields.Add(new DatasourceField
             {
                 Identifier = SimplicateSimpleDatasource.constDisplayName,
                 FieldLabel = SimplicateSimpleDatasource.constDisplayName,
-                FieldType = DatasourceFieldType.Description
+                FieldType = DatasourceFieldType.Custom
             });
             SimplDatasourceFields.Add(new DatasourceField
             {
@@ -341,13 +341,13 @@ namespace BravaLor.Datasources.Simplicate.RUS2015
             {
                 Identifier = SimplicateSimpleDatasource.constPhoneLabel,
                 FieldLabel = SimplicateSimpleDatasource.constPhoneLabel,
-                FieldType = DatasourceFieldType.Unknown
+                FieldType = DatasourceFieldType.Custom
             });
             SimplDatasourceFields.Add(new DatasourceField
             {
                 Identifier = SimplicateSimpleDatasource.constType,
                 FieldLabel = SimplicateSimpleDatasource.constType,
-                FieldType = DatasourceFieldType.Unknown
+                FieldType = DatasourceFieldType.Custom
             });
             SimplDatasourceFields.Add(new DatasourceField
             {

@@ -31,14 +31,6 @@ namespace BravaLor.Datasources.RUS2015.Support
         [EnumMember(Value = "Email")]
         Email,
         [EnumMember(Value = "Url")]
-        Url,
-        // Other names the connectors use for the same kinds.
-        String = Custom,
-        Unknown = Custom,
-        Description = Custom,
-        MultiLine = Custom,
-        Text = Custom,
-        PersonCompanyName = Name,
-        HyperLink = Url
+        Url
     }
 }

@@ -15,11 +15,7 @@ namespace BravaLor.Datasources.RUS2015.Support
         [EnumMember(Value = "Phone number")]
         PhoneNumber,
         [EnumMember(Value = "Destination")]
-        Destination,
-        // Other names the connectors use for a plain field.
-        String = Custom,
-        MultiLine = Custom,
-        Text = Custom
+        Destination
     }
 
     /// <summary>
