@@ -35,7 +35,7 @@ public class TeamleaderDatasourceTests
     {
         string preview = Com(Settings).RequestData(1);
         Assert.Equal("\"\"\"PhoneNumber\"\",\"\"PhoneLabel\"\",\"\"Identifier\"\",\"\"DisplayName\"\",\"\"Type\"\",\"\"PopUpUri\"\"\",\"\"\"S\"\",\"\"C\"\",\"\"C\"\",\"\"C\"\",\"\"C\"\",\"\"C\"\"\","
-            + "\"\"\"+32 9 123 45 67\"\",\"\"telephone\"\",\"\"301\"\",\"\"Janssens, Jan\"\",\"\"Contact\"\",\"\"https://app.teamleader.eu/contact_detail.php?id=301\"\"\"", preview);
+            + "\"\"\"+32 9 123 45 67\"\",\"\"telephone\"\",\"\"301\"\",\"\"Janssens, Jan\"\",\"\"Contact\"\",\"\"\"\"\"", preview);
     }
 
     [Fact]
@@ -44,11 +44,11 @@ public class TeamleaderDatasourceTests
         string[] lines = Export();
         Assert.Equal(new[] {
             "\"PhoneNumber\",\"PhoneLabel\",\"Identifier\",\"DisplayName\",\"Type\",\"PopUpUri\"",
-            "\"+32 9 123 45 67\",\"telephone\",\"301\",\"Janssens, Jan\",\"Contact\",\"https://app.teamleader.eu/contact_detail.php?id=301\"",
-            "\"+32 470 12 34 56\",\"gsm\",\"301\",\"Janssens, Jan\",\"Contact\",\"https://app.teamleader.eu/contact_detail.php?id=301\"",
-            "\"+32 475 98 76 54\",\"gsm\",\"302\",\"Peeters, Els\",\"Contact\",\"https://app.teamleader.eu/contact_detail.php?id=302\"",
-            "\"+32 3 555 01 01\",\"telephone\",\"401\",\"Brouwerij De Hop NV\",\"Company\",\"https://app.teamleader.eu/company_detail.php?id=401\"",
-            "\"+32 2 555 02 02\",\"telephone\",\"402\",\"Teamwork BVBA\",\"Company\",\"https://app.teamleader.eu/company_detail.php?id=402\"" }, lines);
+            "\"+32 9 123 45 67\",\"telephone\",\"301\",\"Janssens, Jan\",\"Contact\",\"\"",
+            "\"+32 470 12 34 56\",\"gsm\",\"301\",\"Janssens, Jan\",\"Contact\",\"\"",
+            "\"+32 475 98 76 54\",\"gsm\",\"302\",\"Peeters, Els\",\"Contact\",\"\"",
+            "\"+32 3 555 01 01\",\"telephone\",\"401\",\"Brouwerij De Hop NV\",\"Company\",\"\"",
+            "\"+32 2 555 02 02\",\"telephone\",\"402\",\"Teamwork BVBA\",\"Company\",\"\"" }, lines);
     }
 
     [Fact]

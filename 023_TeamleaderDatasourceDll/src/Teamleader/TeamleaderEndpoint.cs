@@ -146,8 +146,7 @@ namespace BravaLor.Datasources.Teamleader
                     DisplayName = displayName,
                     Type = "Contact",
                     PhoneLabel = field,
-                    PhoneNumber = (string)item[field],
-                    PopUpUri = "https://app.teamleader.eu/contact_detail.php?id=" + (string)item["id"]
+                    PhoneNumber = (string)item[field]
                 };
             }
         }
@@ -165,8 +164,7 @@ namespace BravaLor.Datasources.Teamleader
                 DisplayName = (string)item["name"],
                 Type = "Company",
                 PhoneLabel = "telephone",
-                PhoneNumber = (string)item["telephone"],
-                PopUpUri = "https://app.teamleader.eu/company_detail.php?id=" + (string)item["id"]
+                PhoneNumber = (string)item["telephone"]
             };
         }
     }
