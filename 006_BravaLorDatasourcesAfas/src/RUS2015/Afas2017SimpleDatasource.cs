@@ -41,7 +41,7 @@ namespace BravaLor.Datasources.Afas.RUS2015
 
         /// <summary>
         /// Only the connectors resource is handled; other values return a message string rather
-        /// than throwing. Endpoints are listed using the settings stored by DatasourceInitialize.
+        /// than throwing. Endpoints are listed using the settings of the request.
         /// </summary>
         protected override object DatasourceGetInfo(string JsonDatasourceGetInfoRequest)
         {

@@ -1,9 +1,9 @@
-"""Stand-in for the ActiveCampaign API v1 (replaces https://<account>.api-us1.com/admin/api.php for 005).
+"""Stand-in for the ActiveCampaign API v1 that 005 calls at /admin/api.php of its ApiUrl host (https, port 443).
 
 GET /admin/api.php?api_action=contact_list&api_key=..&api_output=json&ids=ALL|1,2&full=1&page=N
 answers a JSON object with the contacts of page N (20 a page, page 1 first) under the keys
 "0".."19" beside result_code / result_message. A key not in DATA["activecampaign"]["api_keys"]
-and a page past the end give result_code 0 with a message, as the real API does.
+and a page past the end give result_code 0 with a message.
 """
 from server import reply
 
