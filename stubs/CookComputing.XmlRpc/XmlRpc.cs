@@ -206,13 +206,6 @@ namespace CookComputing.XmlRpc
                     lResult.SetValue(ConvertTo(lItems[i], lElement), i);
                 return lResult;
             }
-            if (aType == typeof(XmlRpcStruct) && aValue is Hashtable lTable)
-            {
-                var lStruct = new XmlRpcStruct();
-                foreach (DictionaryEntry e in lTable)
-                    lStruct[e.Key] = e.Value;
-                return lStruct;
-            }
             if (aValue is IConvertible)
                 return Convert.ChangeType(aValue, aType, CultureInfo.InvariantCulture);
             throw new InvalidCastException("Response value of type " + aValue.GetType().Name + " does not fit " + aType.Name + ".");
