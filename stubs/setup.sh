@@ -8,7 +8,7 @@ DIR="$(cd "$(dirname "$0")" && pwd)/webapis/cert"
 mkdir -p "$DIR"
 if [ ! -f "$DIR/server.pem" ]; then
   SAN=$(for h in $HOSTS; do printf 'DNS:%s,' "$h"; done)IP:127.0.0.1
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Back end stand-in $(date +%s)" \
     -addext "subjectAltName=$SAN" -addext "basicConstraints=critical,CA:TRUE" \
     -keyout "$DIR/key.pem" -out "$DIR/cert.pem" 2>/dev/null
   cat "$DIR/cert.pem" "$DIR/key.pem" > "$DIR/server.pem"
