@@ -111,7 +111,7 @@ namespace BravaLor.Datasource2
       Reference = aSchedulerUpdateTask.UpdateReference;
       IntegrationGuid = aSchedulerUpdateTask.IntegrationGuid;
       mProgressUrl = aSchedulerUpdateTask.ProgressUrl;
-      bool lFullImport = aSchedulerUpdateTask.ActionId == TDatasourceSchedulerAction.PurgeDataExport || aSchedulerUpdateTask.ActionId == TDatasourceSchedulerAction.PurgeInfoExport;
+      bool lFullImport = aSchedulerUpdateTask.FullImport;
       Updating = true;
       try
       {

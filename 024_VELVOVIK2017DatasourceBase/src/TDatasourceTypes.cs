@@ -26,6 +26,14 @@ namespace BravaLor.Datasource2
     public TDatasourceSchedulerAction ActionId { get; set; }
     public string ProgressUrl { get; set; }
     public object DatasourceSettings { get; set; }
+
+    /// <summary>
+    /// A purge rebuilds from scratch: every row is new, no stored hash counts.
+    /// </summary>
+    public bool FullImport
+    {
+      get { return ActionId == TDatasourceSchedulerAction.PurgeDataExport || ActionId == TDatasourceSchedulerAction.PurgeInfoExport; }
+    }
   }
 
   public class TDatasourceDataPreviewRequest
