@@ -5,7 +5,7 @@ answers a JSON object with the contacts of page N (20 a page, page 1 first) unde
 "0".."19" beside result_code / result_message. A key not in DATA["activecampaign"]["api_keys"]
 and a page past the end give result_code 0 with a message.
 """
-from server import reply
+from server import reply, page
 
 PAGE = 20
 
@@ -26,7 +26,7 @@ def handle(req):
         wanted = set(ids.split(","))
         contacts = [c for c in contacts if str(c["id"]) in wanted]
     start = (int(q.get("page") or 1) - 1) * PAGE
-    rows = contacts[start:start + PAGE]
+    rows = page(contacts, start, PAGE)
     if not rows:
         return reply({"result_code": 0, "result_message": "Failed: Nothing is returned", "result_output": "json"})
     result = {str(i): row for i, row in enumerate(rows)}

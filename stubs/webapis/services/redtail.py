@@ -8,7 +8,7 @@ or Userkeyauth base64(ApiKey:UserKey); 401 otherwise.
   GET /crm/v1/rest/contacts/ID/master   -> {"ContactRecord", "Phones", "Emails", "Addresses"} of contact ID (404 if none)
 """
 import base64, re
-from server import reply
+from server import reply, page
 
 HOST = "api2.redtailtechnology.com"
 PATH = re.compile(r"^/crm/v1/rest/(authentication|contacts)(?:/(\d+)/master)?/?$")
@@ -43,8 +43,8 @@ def handle(req):
     contacts = sorted(data.get("contacts", []), key=lambda c: c["ClientID"])
     if m.group(2) is None:
         size = data.get("pageSize", 50)
-        page = max(int(req.query.get("page") or 1), 1)
-        rows = contacts[(page - 1) * size:page * size]
+        number = max(int(req.query.get("page") or 1), 1)
+        rows = page(contacts, (number - 1) * size, size)
         return reply({"TotalRecords": len(contacts), "Contacts": [{"ClientID": c["ClientID"], "Name": c.get("Name", "")} for c in rows]})
     for c in contacts:
         if c["ClientID"] == int(m.group(2)):
