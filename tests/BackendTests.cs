@@ -172,12 +172,13 @@ public class BackendTests
         {
             start.Send(Export("bp-token"), "Completed", "Failed");
             var failed = start.Send(Export("bp-token", wrong), "Completed", "Failed");
-            Assert.Contains("(401) Unauthorized", (string)Events(failed, "Failed").Single()["Error"]);
+            // the 401 of the contact list is logged; row reading then fails on the missing list and sets Failed
+            Assert.StartsWith("Exception in AddDatasourceRowsContacts", (string)Events(failed, "Failed").Single()["Error"]);
             Assert.Empty(Events(failed, "DeleteData"));
             Assert.Equal(6, File.ReadAllLines(hashFile).Length);
 
             var data = Events(start.Send("getdata {\"DatasourceType\":\"Brightpearl\",\"ReturnSize\":4,\"DatasourceSettings\":" + wrong + "}", "GetDataResult"), "GetDataResult").Single();
-            Assert.Contains("(401) Unauthorized", (string)data["FailReason"]);
+            Assert.StartsWith("Exception in AddDatasourceRowsContacts", (string)data["FailReason"]);
         }
     }
 

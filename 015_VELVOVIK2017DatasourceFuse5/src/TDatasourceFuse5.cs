@@ -162,7 +162,7 @@ namespace VELVOVIK2017DatasourceFuse5 {
               lSingleEntry.Add("");
               lSingleEntry.Add("");
               lSingleEntry.Add("Contact");
-              // Slot 5 is filled per number because the link carries the field name.
+              // Slot 5, the record's link, is filled per number.
               lSingleEntry.Add("");
 
               // Rows
@@ -174,7 +174,7 @@ namespace VELVOVIK2017DatasourceFuse5 {
                 if (lIntNumberString != "") {
                   lSingleEntry[2] = lOrigNumberString;
                   lSingleEntry[3] = "phone_number";
-                  lSingleEntry[5] = MakePopupUrl(mSettings.Url, row["contact_id"].ToString(), "phone_number");
+                  lSingleEntry[5] = MakePopupUrl(mSettings.Url, "Contacts", row["contact_id"].ToString());
                   aList.Add((from d in lSingleEntry select d.Trim()).ToArray());
                 }
               }
@@ -186,7 +186,7 @@ namespace VELVOVIK2017DatasourceFuse5 {
                 if (lMobileIntNumberString != "" && (lMobileIntNumberString != lIntNumberString)) {
                   lSingleEntry[2] = lOrigNumberString;
                   lSingleEntry[3] = "mobile_number";
-                  lSingleEntry[5] = MakePopupUrl(mSettings.Url, row["contact_id"].ToString(), "mobile_number");
+                  lSingleEntry[5] = MakePopupUrl(mSettings.Url, "Contacts", row["contact_id"].ToString());
                   aList.Add((from d in lSingleEntry select d.Trim()).ToArray());
                 }
               }
@@ -249,7 +249,7 @@ namespace VELVOVIK2017DatasourceFuse5 {
                 if (lIntNumberString != "") {
                   lSingleEntry[2] = lOrigNumberString;
                   lSingleEntry[3] = "phone_number";
-                  lSingleEntry[5] = MakePopupUrl(mSettings.Url, row["lead_id"].ToString(), "phone_number");
+                  lSingleEntry[5] = MakePopupUrl(mSettings.Url, "Leads", row["lead_id"].ToString());
                   aList.Add((from d in lSingleEntry select d.Trim()).ToArray());
                 }
               }
@@ -259,7 +259,7 @@ namespace VELVOVIK2017DatasourceFuse5 {
                 if (lMobileIntNumberString != "" && (lMobileIntNumberString != lIntNumberString)) {
                   lSingleEntry[2] = lOrigNumberString;
                   lSingleEntry[3] = "mobile_number";
-                  lSingleEntry[5] = MakePopupUrl(mSettings.Url, row["lead_id"].ToString(), "mobile_number");
+                  lSingleEntry[5] = MakePopupUrl(mSettings.Url, "Leads", row["lead_id"].ToString());
                   aList.Add((from d in lSingleEntry select d.Trim()).ToArray());
                 }
               }
@@ -509,8 +509,8 @@ namespace VELVOVIK2017DatasourceFuse5 {
     }
 
     /// <summary>
-    /// Builds index.php?module=&amp;action=DetailView&amp;record=; the arguments are passed as
-    /// record id then field name, so module gets the id and record the field name.
+    /// Builds index.php?module=&amp;action=DetailView&amp;record= for one record of a module
+    /// ("Contacts", "Leads").
     /// </summary>
     protected string MakePopupUrl(string aBaseUrl, string aModule, string aRecord) {
       UriBuilder lBaseUri = new UriBuilder(aBaseUrl) { Scheme = Uri.UriSchemeHttps, Port = 443 };

@@ -19,9 +19,12 @@ namespace BravaLor.Datasource2
     private string mProgressUrl;
     private int mInsertCount;
     /// <summary>
-    /// The first error the datasource logged; it explains a Failed run.
+    /// The last error the datasource logged, and the one it had logged when it first set Failed,
+    /// which explains a Failed run.
     /// </summary>
-    private string mFirstError;
+    private string mLastError;
+    private string mFailReason;
+    private bool mFailed;
 
     public event EventHandler<TDatasourceAddDataEventArgs> OnAddData;
     public event EventHandler<TDatasourceCancelledEventArgs> OnCancelled;
@@ -36,7 +39,18 @@ namespace BravaLor.Datasource2
     public string Reference { get; private set; }
     public bool Updating { get; private set; }
 
-    protected bool Failed { get; set; }
+    protected bool Failed
+    {
+      get { return mFailed; }
+      set
+      {
+        if (value && !mFailed)
+        {
+          mFailReason = mLastError;
+        }
+        mFailed = value;
+      }
+    }
 
     protected virtual void InitializeDatasource(string aJsonDatasourceSettings, bool aFullImport)
     {
@@ -88,9 +102,9 @@ namespace BravaLor.Datasource2
 
     protected void FireLogEvent(TDatasourceLogLevelEnum aLevel, string aMessage)
     {
-      if (aLevel == TDatasourceLogLevelEnum.Error && mFirstError == null)
+      if (aLevel == TDatasourceLogLevelEnum.Error)
       {
-        mFirstError = aMessage;
+        mLastError = aMessage;
       }
       OnLog?.Invoke(this, new TDatasourceLogEventArgs() { Reference = Reference, IntegrationGuid = IntegrationGuid, Level = aLevel, Message = aMessage });
     }
@@ -166,7 +180,7 @@ namespace BravaLor.Datasource2
         }
         else if (Failed)
         {
-          FireFailedEvent(mFirstError ?? "The datasource failed.");
+          FireFailedEvent(mFailReason ?? "The datasource failed.");
         }
         else
         {
@@ -192,7 +206,7 @@ namespace BravaLor.Datasource2
     }
 
     /// <summary>
-    /// Reads up to RequestSize rows; a failure throws, with the datasource's first error.
+    /// Reads up to RequestSize rows; a failure throws, with the error that made it fail.
     /// </summary>
     public TDatasourceGetDataResult GetData(TDatasourceDataPreviewRequest aRequest)
     {
@@ -209,7 +223,7 @@ namespace BravaLor.Datasource2
       }
       if (Failed)
       {
-        throw new Exception(mFirstError ?? "The datasource failed.");
+        throw new Exception(mFailReason ?? "The datasource failed.");
       }
       return new TDatasourceGetDataResult()
       {
