@@ -209,6 +209,7 @@ namespace VELVOVIK2017
             }
             catch (Exception vException)
             {
+              lResult = null;
               FireLogEvent(TLogLevelEnum.Error, String.Format("Failed to load datasource. File={0}, Class={1}, Exception={2}", aDatasourceConfiguration.RelativeFilePath, aDatasourceConfiguration.Class,
                 vException.Message));
             }
@@ -323,9 +324,7 @@ namespace VELVOVIK2017
         {
           lFailReason = "Instance not found";
           FireLogEvent(TLogLevelEnum.Error, "GetData() failed: " + lFailReason);
-          // The fail reason is passed as empty here, not lFailReason, so subscribers cannot tell
-          // this case from success by FailReason alone; only the null result marks it.
-          FireDatasourceGetDataResultEvent(aFerbRequestId, null, "");
+          FireDatasourceGetDataResultEvent(aFerbRequestId, null, lFailReason);
         }
       }
       catch (Exception vException)
@@ -426,12 +425,17 @@ namespace VELVOVIK2017
           //  Purge if requested
           if (aSchedulerUpdateTask.ActionId == TDatasourceSchedulerAction.PurgeDataExport || aSchedulerUpdateTask.ActionId == TDatasourceSchedulerAction.PurgeInfoExport)
           {
-            // The purge is listed only while the purge event handlers run synchronously. If a
-            // handler throws, the Delete call is skipped and the entry stays listed until the
-            // process ends.
+            // The purge is listed only while the purge event handlers run synchronously; the entry
+            // is removed even if a handler throws.
             CurrentPurgingDatasourcesAdd(aSchedulerUpdateTask.IntegrationGuid, aSchedulerUpdateTask.UpdateReference);
-            FireDatasourcePurgeEvent(aSchedulerUpdateTask.UpdateReference, aSchedulerUpdateTask.IntegrationGuid);
-            CurrentPurgingDatasourcesDelete(aSchedulerUpdateTask.IntegrationGuid, aSchedulerUpdateTask.UpdateReference);
+            try
+            {
+              FireDatasourcePurgeEvent(aSchedulerUpdateTask.UpdateReference, aSchedulerUpdateTask.IntegrationGuid);
+            }
+            finally
+            {
+              CurrentPurgingDatasourcesDelete(aSchedulerUpdateTask.IntegrationGuid, aSchedulerUpdateTask.UpdateReference);
+            }
           }
 
           // A configured PortionSize overrides cExportRequestSizeDefault. For example, PortionSize
@@ -504,9 +508,12 @@ namespace VELVOVIK2017
       {
         lKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\BravaLor\Datasources\LocalSettings\" + aEventArgs.IntegrationGuid);
       }
-      // If the value is missing, GetValue returns null and ToString throws, which reaches the
-      // connector that raised the event.
-      aEventArgs.Value = lKey.GetValue(aEventArgs.Identifier).ToString();
+      using (lKey)
+      {
+        // If the value is missing, GetValue returns null and ToString throws, which reaches the
+        // connector that raised the event.
+        aEventArgs.Value = lKey.GetValue(aEventArgs.Identifier).ToString();
+      }
     }
 
     protected void DatasourceLocalSettingWriteEvent(object aSender, TDatasourceLocalSettingEventArgs aEventArgs)
@@ -520,7 +527,10 @@ namespace VELVOVIK2017
       {
         lKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\BravaLor\Datasources\LocalSettings\" + aEventArgs.IntegrationGuid);
       }
-      lKey.SetValue(aEventArgs.Identifier, aEventArgs.Value);
+      using (lKey)
+      {
+        lKey.SetValue(aEventArgs.Identifier, aEventArgs.Value);
+      }
     }
 
     protected void DatasourceLogEvent(object aSender, TDatasourceLogEventArgs aEventArgs)
@@ -854,7 +864,7 @@ namespace VELVOVIK2017
         {
           // Fallback path when the base directory copy cannot be read. Any exception here goes to
           // the outer catch.
-          string lFilePath = Path.Combine(Assembly.GetExecutingAssembly().CodeBase, "config.json");
+          string lFilePath = Path.Combine(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath), "config.json");
           FireLogEvent(TLogLevelEnum.Trace, "TTaskManager config.json AssemblyCodeBase=" + lFilePath);
           lJson = File.ReadAllText(lFilePath, Encoding.UTF8);
           FireLogEvent(TLogLevelEnum.Trace, "TTaskManager config.json AssemblyCodeBase read ok");
