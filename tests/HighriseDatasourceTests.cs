@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using BravaLor.Datasources.Highrise.Endpoints;
 using HighriseDatasourceDll;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 [Collection("stub")]
@@ -61,5 +62,27 @@ public class HighriseDatasourceTests
         Assert.True(people.HasNext);
         Assert.Equal(20, people.GetNextNumberReplicationData(100).Count());
         Assert.False(people.HasNext);
+    }
+
+    [Fact]
+    public void ExportWritesCompaniesPastAPortionThatEndsTheFirstPage()
+    {
+        // no people; 600 companies of one number each, so the fifth portion of 100 empties the first page of 500
+        var data = JObject.Parse(StubServer.Data("highrise"));
+        data["highrise"]["people"] = new JArray();
+        data["highrise"]["people_count"] = 0;
+        data["highrise"]["companies"] = new JArray(Enumerable.Range(0, 600).Select(i => JObject.Parse("{\"id\":" + (1000 + i) + ",\"name\":\"C" + i + "\",\"phones\":[{\"location\":\"Work\",\"number\":\"+31 30 600 " + i + "\"}]}")));
+        StubServer.SetData(data.ToString());
+        string file = Path.GetTempFileName();
+        try
+        {
+            Assert.True(Com(Settings).ExportData(file));
+            Assert.Equal(1 + 600, File.ReadAllLines(file).Length);
+        }
+        finally
+        {
+            File.Delete(file);
+            StubServer.SetData(StubServer.Data("highrise"));
+        }
     }
 }

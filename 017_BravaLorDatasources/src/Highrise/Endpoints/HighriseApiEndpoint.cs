@@ -68,7 +68,7 @@ namespace BravaLor.Datasources.Highrise.Endpoints
             fireLog(Support.LogLevel.Trace, "Build valid URI and force to connect via https port 443 as: " + uriBuilder.ToString());
 
             HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.Create(uriBuilder.ToString());
-            httpRequest.Accept = "txt/xml";
+            httpRequest.Accept = "text/xml";
             // The header is set per request from the token rather than through Credentials, so it
             // is sent on the first request without waiting for a challenge.
             httpRequest.Headers["Authorization"] = GenerateAuthenticationHeader();
@@ -77,19 +77,25 @@ namespace BravaLor.Datasources.Highrise.Endpoints
 
             try
             {
-                WebResponse webResponse = httpRequest.GetResponse();
-                fireLog(Support.LogLevel.Trace, "Response Uri: " + webResponse.ResponseUri);
-                fireLog(Support.LogLevel.Trace, "Create XmlReader from response stream");
-                using (var xmlReader = System.Xml.XmlReader.Create(webResponse.GetResponseStream()))
+                using (WebResponse webResponse = httpRequest.GetResponse())
                 {
-                    fireLog(Support.LogLevel.Trace, "Load XDocument");
-                    XDocument xmlData = XDocument.Load(xmlReader);
-                    return xmlData;
+                    fireLog(Support.LogLevel.Trace, "Response Uri: " + webResponse.ResponseUri);
+                    fireLog(Support.LogLevel.Trace, "Create XmlReader from response stream");
+                    using (var xmlReader = System.Xml.XmlReader.Create(webResponse.GetResponseStream()))
+                    {
+                        fireLog(Support.LogLevel.Trace, "Load XDocument");
+                        XDocument xmlData = XDocument.Load(xmlReader);
+                        return xmlData;
+                    }
                 }
 
             }
             catch (System.Net.WebException exc)
             {
+                if (exc.Response != null)
+                {
+                    exc.Response.Close();
+                }
                 // Every WebException is reported as not authorized, including timeouts and DNS
                 // errors, and only its message is kept.
                 throw new DatasourceNotAuthorizedException(exc.Message);
