@@ -19,6 +19,17 @@ public class AfasOnlineTests
     public void WrongPasswordFailsTheTest() => Assert.Equal("Communication failed. Please check your credentials.", Api("wrong").Test());
 
     [Fact]
+    public void TrailingCommaKeepsTheSettings() => Assert.Equal("", Api("Tulp2024,").Test());
+
+    [Fact]
+    public void PasswordMayHoldAnEqualsSign()
+    {
+        StubServer.SetData(StubServer.Data("afas").Replace("\"Tulp2024\"", "\"Tulp=2024\""));
+        try { Assert.Equal("", Api("Tulp=2024").Test()); }
+        finally { StubServer.SetData(StubServer.Data("afas")); }
+    }
+
+    [Fact]
     public void PreviewFillsUpWithPersonsAfterTheDistinctOrganisations()
     {
         string text = Api("Tulp2024").RequestData(4);

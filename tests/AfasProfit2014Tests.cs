@@ -11,8 +11,15 @@ public class AfasProfit2014Tests
     static AfasProfit2014Api Api(string password)
     {
         var api = new AfasProfit2014Api();
-        api.SetSettings("environmentid=PROFIT14,userid=bravalor,password=" + password + ",server=127.0.0.1:" + StubServer.HttpPort);
+        api.SetSettings("environmentid=PROFIT14,userid=bravalor,password=" + password + ",server=localhost");
         return api;
+    }
+
+    static JObject ManyRows()
+    {
+        var data = JObject.Parse(StubServer.Data("afasprofit2014"));
+        data["afasprofit2014"]["connectors"]["BravaLor"] = new JArray(Enumerable.Range(1, 1001).Select(i => new JObject { ["Organisatie_persoon__intern_"] = "P-" + i, ["Naam"] = "Persoon " + i }));
+        return data;
     }
 
     [Fact]
@@ -21,6 +28,14 @@ public class AfasProfit2014Tests
     [Fact]
     public void WrongPasswordFailsTheTest() =>
         Assert.Equal("Communication failed. Please check your credentials and BravaLor connector.", Api("wrong").Test());
+
+    [Fact]
+    public void EmptySettingsFailTheTestInsteadOfThrowing()
+    {
+        var api = new AfasProfit2014Api();
+        api.SetSettings("");
+        Assert.Equal("Communication failed. Please check your credentials and BravaLor connector.", api.Test());
+    }
 
     [Fact]
     public void PreviewTakesOnlyTheRequestedRows()
@@ -45,9 +60,7 @@ public class AfasProfit2014Tests
     [Fact]
     public void ExportPagesPastTheFirstThousandRows()
     {
-        var data = JObject.Parse(StubServer.Data("afasprofit2014"));
-        var many = new JArray(Enumerable.Range(1, 1001).Select(i => new JObject { ["Organisatie_persoon__intern_"] = "P-" + i, ["Naam"] = "Persoon " + i }));
-        data["afasprofit2014"]["connectors"]["BravaLor"] = many;
+        var data = ManyRows();
         string file = Path.GetTempFileName();
         try
         {
@@ -61,6 +74,44 @@ public class AfasProfit2014Tests
         {
             StubServer.SetData(StubServer.Data("afasprofit2014"));
             File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public void ExportFailsWhenALaterPageFails()
+    {
+        var data = ManyRows();
+        string file = Path.GetTempFileName();
+        try
+        {
+            StubServer.SetData(data.ToString());
+            var api = Api("Zon-2014");
+            data["afasprofit2014"]["environments"][0]["password"] = "changed";
+            api.OnProgress += (index, count) => StubServer.SetData(data.ToString()); // after the first page of 1000
+            Assert.False(api.ExportData(file));
+        }
+        finally
+        {
+            StubServer.SetData(StubServer.Data("afasprofit2014"));
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public void ExportFailsWhenALaterBatchCannotBeWritten()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        Directory.CreateDirectory(dir);
+        try
+        {
+            StubServer.SetData(ManyRows().ToString());
+            var api = Api("Zon-2014");
+            api.OnProgress += (index, count) => { if (Directory.Exists(dir)) Directory.Delete(dir, true); }; // after the first batch
+            Assert.False(api.ExportData(Path.Combine(dir, "export.csv")));
+        }
+        finally
+        {
+            StubServer.SetData(StubServer.Data("afasprofit2014"));
         }
     }
 }

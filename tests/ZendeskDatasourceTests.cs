@@ -22,6 +22,22 @@ public class ZendeskDatasourceTests
     }
 
     [Fact]
+    public void Password_may_hold_an_equals_sign()
+    {
+        StubServer.SetData(StubServer.Data("zendesk").Replace("\"zd-secret\"", "\"zd=secret\""));
+        try { Assert.Equal("", Create("username=agent@example.com,password=zd=secret,url=").Test()); }
+        finally { StubServer.SetData(StubServer.Data("zendesk")); }
+    }
+
+    [Fact]
+    public void Empty_settings_fail_the_test_instead_of_throwing()
+    {
+        var datasource = new ZendeskDatasource();
+        datasource.SetSettings("");
+        Assert.Equal("Communication failed.", datasource.Test());
+    }
+
+    [Fact]
     public void Preview_gives_header_map_and_the_asked_number_of_users()
     {
         string preview = Create(Good).RequestData(2);

@@ -159,11 +159,11 @@ namespace AfasOnlineDatasourceDll
 
             foreach (string keyvalue in aSettings.Split(','))
             {
-                // Each comma-separated entry must hold an '='. An entry without one (an empty
-                // string or a trailing comma, for example) makes [1] throw
-                // IndexOutOfRangeException. A key given twice makes Add throw ArgumentException.
-                // Text after a second '=' is dropped.
-                settingsMap.Add(keyvalue.Split('=')[0], keyvalue.Split('=')[1]);
+                // Each comma-separated entry is split at its first '=', so a value may hold '='. An
+                // entry without one (an empty string or a trailing comma, for example) is skipped,
+                // and a key given twice keeps its last value.
+                string[] pair = keyvalue.Split(new char[] { '=' }, 2);
+                if (pair.Length == 2) settingsMap[pair[0]] = pair[1];
             }
             // Keys are matched case-sensitively. A key that is absent leaves the earlier value in
             // place, so settings build up over several calls.

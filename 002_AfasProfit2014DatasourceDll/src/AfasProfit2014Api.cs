@@ -173,7 +173,10 @@ namespace AfasProfit2014DatasourceDll
             foreach (string pair in aSettings.Split(','))
             {
                 string[] keyValue = pair.Split(new char[] { '=' }, 2);
-                set.Add(keyValue[0], keyValue[1]);
+                if (keyValue.Length == 2)
+                {
+                    set[keyValue[0]] = keyValue[1];
+                }
             }
 
             if (set.ContainsKey("connectorid"))

@@ -90,7 +90,7 @@ namespace AfasProfit2014DatasourceDll
 
                 if (server != "")
                 {
-                    _getconnector.Url = "http://" + server + "/ProfitServices/GetConnector.asmx";
+                    _getconnector.Url = "https://" + server + "/ProfitServices/GetConnector.asmx";
                 }
 
                     
@@ -177,11 +177,17 @@ namespace AfasProfit2014DatasourceDll
                     }catch(Exception err)
                     {
                         FireLog("Append to file: '" + FileName + "' failed, Exception: " + err.Message);
+                        result = false;
+                        eof = true;
                     }
                 }
                 else
                 {
                     eof = true;
+                    if (_getconnector == null)
+                    {
+                        result = false; //SkipAndTake failed (it drops the connector), this is not the end of the data
+                    }
                 }
 
             }

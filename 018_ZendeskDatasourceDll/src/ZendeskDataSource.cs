@@ -126,10 +126,11 @@ namespace ZendeskDatasourceDll
 
             foreach (string setting in aSettings.Split(','))
 	        {
-                // Each comma-separated entry is split on '='. An entry without '=' (including an
-                // empty aSettings) throws, and a repeated key makes Add throw. A value holding ','
-                // or '=' is cut short.
-                Settings.Add(setting.Split('=')[0], setting.Split('=')[1]);
+                // Each comma-separated entry is split at its first '=', so a value may hold '='.
+                // An entry without '=' (including an empty aSettings) is skipped, and a repeated
+                // key keeps its last value. A value holding ',' is cut short.
+                string[] pair = setting.Split(new char[] { '=' }, 2);
+                if (pair.Length == 2) Settings[pair[0]] = pair[1];
 	        }
 
             // Keys match case-sensitively. A key left out keeps its earlier value, so settings can

@@ -100,10 +100,11 @@ namespace TeamleaderDatasourceDll
                 foreach (var s in aSettings.Split(','))
                 {
                     // Each entry must contain '='; one without it throws IndexOutOfRange, and a
-                    // repeated key throws on Add. Text after a second '=' is dropped, so
-                    // "apisecret=a=b" stores "a". Any throw lands in the catch below and leaves
+                    // repeated key throws on Add. The entry is split at its first '=', so
+                    // "apisecret=a=b" stores "a=b". Any throw lands in the catch below and leaves
                     // JsonSettings unchanged.
-                    d.Add(s.Split('=')[0], s.Split('=')[1]);
+                    string[] kv = s.Split(new char[] { '=' }, 2);
+                    d.Add(kv[0], kv[1]);
                 }
 
                 string apiGroup = string.Empty;

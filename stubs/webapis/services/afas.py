@@ -1,5 +1,5 @@
 """Stand-in for the AFAS Profit GetConnector SOAP 1.1 web service (path /profitservices/getconnector.asmx on
-any host: profitweb.afasonline.nl for 001, http://<server>/ProfitServices/GetConnector.asmx for 002).
+any host: profitweb.afasonline.nl for 001, https://<server>/ProfitServices/GetConnector.asmx for 002).
 Operations GetData and GetDataWithOptions (<Options><Skip>..</Skip><Take>..</Take></Options> pages the rows);
 the result is the connector's rows as <AfasGetConnector><ConnectorId>..fields..</ConnectorId>..</AfasGetConnector>.
 Bad credentials or an unknown connector give a SOAP fault. Replaces the vendor's server. It reads every
