@@ -89,13 +89,14 @@ public class BackendTests
                 Assert.Equal(new[] { "101", "102", "104", "105", "106", "107" }, AddedIds(first));
                 Assert.Equal(6, File.ReadAllLines(hashFile).Length);
 
-                // 102 leaves, 104 gets another number, 108 comes
+                // 102 leaves, 104 gets another number, 108 comes, 109 comes without a communication object
                 SetBrightpearl(b =>
                 {
                     var contacts = (JArray)b["accounts"]["acme"]["contacts"];
                     contacts.Where(c => (int)c["contactId"] == 102).Single().Remove();
                     contacts.Where(c => (int)c["contactId"] == 104).Single()["communication"]["telephones"]["SEC"] = "+31 30 555 0144";
                     contacts.Add(JObject.Parse("{\"contactId\":108,\"firstName\":\"Hans\",\"lastName\":\"Kok\",\"communication\":{\"telephones\":{\"PRI\":\"+32 2 555 0108\"}}}"));
+                    contacts.Add(JObject.Parse("{\"contactId\":109,\"firstName\":\"Ida\",\"lastName\":\"Nijs\"}"));
                 });
                 var second = start.Send(Export("bp-delta"), "Completed", "Failed");
                 Assert.DoesNotContain(second, l => l.StartsWith("Purge "));
@@ -172,13 +173,13 @@ public class BackendTests
         {
             start.Send(Export("bp-token"), "Completed", "Failed");
             var failed = start.Send(Export("bp-token", wrong), "Completed", "Failed");
-            // the 401 of the contact list is logged; row reading then fails on the missing list and sets Failed
-            Assert.StartsWith("Exception in AddDatasourceRowsContacts", (string)Events(failed, "Failed").Single()["Error"]);
+            // the 401 of the contact list sets Failed
+            Assert.Contains("(401) Unauthorized", (string)Events(failed, "Failed").Single()["Error"]);
             Assert.Empty(Events(failed, "DeleteData"));
             Assert.Equal(6, File.ReadAllLines(hashFile).Length);
 
             var data = Events(start.Send("getdata {\"DatasourceType\":\"Brightpearl\",\"ReturnSize\":4,\"DatasourceSettings\":" + wrong + "}", "GetDataResult"), "GetDataResult").Single();
-            Assert.StartsWith("Exception in AddDatasourceRowsContacts", (string)data["FailReason"]);
+            Assert.Contains("(401) Unauthorized", (string)data["FailReason"]);
         }
     }
 
@@ -193,6 +194,25 @@ public class BackendTests
         datasource.Export(new TDatasourceSchedulerUpdateTask() { IntegrationGuid = "bp-portion", ActionId = TDatasourceSchedulerAction.PurgeDataExport, DatasourceSettings = JObject.Parse(Settings) }, 2);
         Assert.Equal(6, total);
         Assert.Equal(new[] { "101", "102", "104", "105", "106", "107" }, ids);
+    }
+
+    [Fact]
+    public void Brightpearl_APageFailing_FailsTheExport()
+    {
+        var datasource = new TDatasourceBrightpearl();
+        string error = null;
+        // after the first portion the token is refused, so the next page gets a 401
+        datasource.OnAddData += (s, e) => SetBrightpearl(b => b["accounts"]["acme"]["token"] = "revoked");
+        datasource.OnFailed += (s, e) => error = e.Error;
+        try
+        {
+            datasource.Export(new TDatasourceSchedulerUpdateTask() { IntegrationGuid = "bp-page", ActionId = TDatasourceSchedulerAction.PurgeDataExport, DatasourceSettings = JObject.Parse(Settings) }, 2);
+            Assert.Contains("(401) Unauthorized", error);
+        }
+        finally
+        {
+            StubServer.SetData(StubServer.Data("brightpearl"));
+        }
     }
 
     const string ActiveCampaign = "{\"AccountUrl\":\"https://localhost\",\"ApiKey\":\"ac-7f3e9b21\"}";

@@ -1,4 +1,6 @@
 using System.Linq;
+using BravaLor.Datasource2;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 [Collection("stub")]
@@ -43,6 +45,7 @@ public class OdooTests
             var data = Velvovik.Event(run.Send(Velvovik.GetData("Odoo", 2, Settings)), "GetDataResult");
             Assert.Equal("", (string)data["FailReason"]);
             Assert.Equal(new[] { "7", "8" }, data["GetDataResult"]["Data"].Select(r => (string)r[0]));
+            Assert.Equal((int)TDatasourceFieldTypeEnum.String, (int)JArray.Parse((string)data["GetDataResult"]["JsonDatasourceFields"])[1]["FieldType"]);
         }
     }
 

@@ -67,8 +67,8 @@ namespace QuareBex
                     do
                     {
 
-                        // A null response (a WebException is logged inside the call) skips that
-                        // page and moves on to the next.
+                        // A null response (a WebException is logged inside the call) marks the
+                        // import as failed.
                         WebResponse resp = brightpearlWebRequest(url + uriList[resultCounter], "GET");
                         if (resp != null)
                         {
@@ -85,9 +85,8 @@ namespace QuareBex
                                     string secondaryPhone = "";
                                     string mobilePhone = "";
 
-                                    // A contact with no communication object throws here, which
-                                    // ends the whole run through the inner catch.
-                                    if ((p["communication"]["telephones"]) != null)
+                                    // A contact with no communication object has no phone numbers.
+                                    if ((p["communication"]?["telephones"]) != null)
                                     {
                                         if (p["communication"]["telephones"]["PRI"] != null)
                                         {
@@ -123,6 +122,11 @@ namespace QuareBex
                                     }
                                 }
                             }
+                        }
+                        else
+                        {
+                            Failed = true;
+                            return false;
                         }
 
                         // The page is advanced only once all of its contacts have been read,
@@ -323,6 +327,7 @@ namespace QuareBex
                 if (httpResponse != null)
                 {
                     FireLogEvent(TDatasourceLogLevelEnum.Log_EVENT, String.Format("Http Status Code: {0}", httpResponse.StatusCode));
+                    httpResponse.Close();
                 }
             }
 
@@ -351,8 +356,8 @@ namespace QuareBex
                         data = JObject.Parse(sr.ReadToEnd())["response"]["getUris"];
                     }
 
-                    // uriList is only created here; if the request fails it stays unset and row
-                    // reading later fails.
+                    // uriList is only created here; if the request fails it stays unset and the
+                    // import is marked as failed.
                     uriList = new List<string>();
                     foreach (var p in data)
                     {
@@ -362,11 +367,17 @@ namespace QuareBex
                         total += 200;
                     }
                 }
+                else
+                {
+                    Failed = true;
+                }
             }
             catch (Exception ex)
             {
-                // On error the total counted so far, possibly 0, is returned.
+                // On error the import is marked as failed and the total counted so far, possibly 0,
+                // is returned.
                 FireLogEvent(TDatasourceLogLevelEnum.Log_EVENT, String.Format("Exception while getting total: {0}", ex.Message));
+                Failed = true;
             }
 
 

@@ -364,9 +364,9 @@ namespace VELVOVIK2017DatasourceFuse5 {
         };
         
         var lDataBytes = System.Text.Encoding.UTF8.GetBytes(string.Format("data={0}", HttpUtility.UrlEncode(JsonConvert.SerializeObject(lBody))));               
-        var lReqStream = lReq.GetRequestStream();
-        lReqStream.Write(lDataBytes, 0, lDataBytes.Length);
-        lReqStream.Close();
+        using (var lReqStream = lReq.GetRequestStream()) {
+          lReqStream.Write(lDataBytes, 0, lDataBytes.Length);
+        }
         
         using (var lRes = (HttpWebResponse)lReq.GetResponse()) {
           using (var lResStream = new StreamReader(lRes.GetResponseStream())) {

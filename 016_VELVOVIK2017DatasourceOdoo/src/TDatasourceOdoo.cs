@@ -77,10 +77,9 @@ namespace VELVOVIK2017DatasourceOdoo
                     {
                         Url = this.mSettings.url + "/xmlrpc/2/object"
                     };
-                    do
+                    // When the search returned no ids, or no more than counter, no record is read.
+                    while (this.counter < results.Length)
                     {
-                        // If the search returned no ids, results is empty and this indexing
-                        // throws, which is logged and marks the datasource failed.
                         this.databaseIdentifiers[0] = (int)this.results[counter];
                         XmlRpcStruct[] result = proxyRecords.GetRecord(this.mSettings.database, this.uid, this.mSettings.password, "res.partner", "read", this.databaseIdentifiers, listParams);
                         string id = ((Hashtable)result[0])["id"].ToString();
@@ -109,7 +108,7 @@ namespace VELVOVIK2017DatasourceOdoo
                         // Counts records that were skipped as well as added, so the next page
                         // resumes after them.
                         this.counter++;
-                    } while (this.counter < results.Length);
+                    }
                 }
                 catch (XmlRpcFaultException x)
                 {
@@ -195,7 +194,7 @@ namespace VELVOVIK2017DatasourceOdoo
             {
                 Identifier = "DisplayName",
                 FieldLabel = "DisplayName",
-                FieldType = TDatasourceFieldTypeEnum.fieldTypeTelephoneNumber
+                FieldType = TDatasourceFieldTypeEnum.fieldTypeString
             });
             AddDatasourceField(new TDatasourceField()
             {
