@@ -21,7 +21,10 @@ def handle(req):
             return reply({"error": "invalid_grant"}, 400)
         access = secrets.token_hex(16)
         TOKENS[access] = (user["refresh_token"], time.time() + 3600)
-        return reply({"access_token": access, "token_type": "bearer", "expires_in": 3600, "refresh_token": user["refresh_token"]})
+        answer = {"access_token": access, "token_type": "bearer", "expires_in": 3600, "refresh_token": user["refresh_token"]}
+        if not data.get("reissue_refresh_token", True):  # the protocol lets a refresh answer keep the old refresh token
+            del answer["refresh_token"]
+        return reply(answer)
     if path == "/v14/api/administrationnvl" and req.method == "GET":
         auth = req.header("Authorization")
         refresh, expiry = TOKENS.get(auth[7:], (None, 0)) if auth.startswith("Bearer ") else (None, 0)

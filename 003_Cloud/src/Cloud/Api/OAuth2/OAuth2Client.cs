@@ -66,9 +66,10 @@ namespace Cloud.Api.OAuth2
                 throw new System.ArgumentNullException("Settings for OAuth2Client required.");
             
             Process = new Process(this.Settings);
-            // Only Authenticated is forwarded; the failure handler below is never subscribed, so
-            // AuthenticationFailed is not raised from here.
+            // The process reports a failure as Authenticated with null args: it is forwarded as
+            // Authenticated and also raises AuthenticationFailed.
             Process.Authenticated += OnProcessAuthenticatedEvent;
+            Process.Authenticated += OnProcessAuthenticationFailedEvent;
         }
 
         /// <summary>
@@ -82,7 +83,7 @@ namespace Cloud.Api.OAuth2
 				this.Process.RefreshToken = RefreshToken;
             }
             else
-                throw new ArgumentNullException(RefreshToken, "Refreshtoken is required. Please Authorize first to obtain a RefreshToken");
+                throw new ArgumentNullException("RefreshToken", "Refreshtoken is required. Please Authorize first to obtain a RefreshToken");
         }
 
         /// <summary>
@@ -105,6 +106,7 @@ namespace Cloud.Api.OAuth2
                 this.FireLog(LogLevel.Trace, "AuthorizationCode received");
                 Process.AuthorizationCode = form.Code;
             }
+            form.Dispose();
         }
 
         /// <summary>
@@ -128,7 +130,8 @@ namespace Cloud.Api.OAuth2
 
         private void OnProcessAuthenticationFailedEvent(object sender, EventArgs e)
         {
-            this.FireAuthenticationFailedEvent();
+            if (e == null)
+                this.FireAuthenticationFailedEvent();
         }
 
 		protected virtual void FireAuthenticatedEvent(AuthenticatedEventArgs args)

@@ -34,7 +34,7 @@ namespace Cloud.Api.Rest
 		public WebException Exception { get; set; }
 
 		/// <summary>
-		/// True when the call failed with a WebException; other failures never produce a result.
+		/// True when the call failed; a failure other than a WebException comes wrapped in one.
 		/// </summary>
 		public bool IsException
 		{

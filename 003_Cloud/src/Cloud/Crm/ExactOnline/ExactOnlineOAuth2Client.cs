@@ -87,7 +87,10 @@ namespace Cloud.Crm.ExactOnline
                     {
                         OnErrorOccured<TObjectType>(responseAction, webex);
                     }
-                    catch (Exception) { }
+                    catch (Exception ex)
+                    {
+                        OnErrorOccured<TObjectType>(responseAction, new WebException(ex.Message, ex));
+                    }
                     finally
                     {
                         FireNetworkTrafficStoppedEvent();
@@ -144,7 +147,10 @@ namespace Cloud.Crm.ExactOnline
                     {
                         OnErrorOccured<TObjectType>(responseAction, webex);
                     }
-                    catch (Exception) { }
+                    catch (Exception ex)
+                    {
+                        OnErrorOccured<TObjectType>(responseAction, new WebException(ex.Message, ex));
+                    }
                     finally
                     {
                         FireNetworkTrafficStoppedEvent();
@@ -173,10 +179,19 @@ namespace Cloud.Crm.ExactOnline
                 {
                     var webReq = requestCallBack.AsyncState as HttpWebRequest;
 
-                    var toBePosted = JsonConvert.SerializeObject(obj);
-                    var requestPayload = System.Text.Encoding.UTF8.GetBytes(toBePosted);
-                    using (var stream = webReq.EndGetRequestStream(requestCallBack))
-                        stream.Write(requestPayload, 0, requestPayload.Length);
+                    try
+                    {
+                        var toBePosted = JsonConvert.SerializeObject(obj);
+                        var requestPayload = System.Text.Encoding.UTF8.GetBytes(toBePosted);
+                        using (var stream = webReq.EndGetRequestStream(requestCallBack))
+                            stream.Write(requestPayload, 0, requestPayload.Length);
+                    }
+                    catch (Exception ex)
+                    {
+                        OnErrorOccured<TObjectType>(responseAction, ex as WebException ?? new WebException(ex.Message, ex));
+                        FireNetworkTrafficStoppedEvent();
+                        return;
+                    }
 
                     webReq.BeginGetResponse(AsyncResult =>
                     {
@@ -186,6 +201,7 @@ namespace Cloud.Crm.ExactOnline
                             var dataStream = httpWebResponse.GetResponseStream();
                             var reader = new StreamReader(dataStream);
                             var rawResponse = reader.ReadToEnd();
+                            httpWebResponse.Close();
 
                             var response = JsonConvert.DeserializeObject<TObjectType>(rawResponse
                                                    , new IsoDateTimeConverter() { Culture = new CultureInfo("nl-NL") });
@@ -198,7 +214,10 @@ namespace Cloud.Crm.ExactOnline
                         {
                             OnErrorOccured<TObjectType>(responseAction, webex);
                         }
-                        catch (Exception) { }
+                        catch (Exception ex)
+                        {
+                            OnErrorOccured<TObjectType>(responseAction, new WebException(ex.Message, ex));
+                        }
                         finally
                         {
                             FireNetworkTrafficStoppedEvent();
@@ -228,10 +247,19 @@ namespace Cloud.Crm.ExactOnline
                 {
                     var webReq = requestCallBack.AsyncState as HttpWebRequest;
 
-                    var toBePosted = JsonConvert.SerializeObject(obj);
-                    var requestPayload = System.Text.Encoding.UTF8.GetBytes(toBePosted);
-                    using (var stream = webReq.EndGetRequestStream(requestCallBack))
-                        stream.Write(requestPayload, 0, requestPayload.Length);
+                    try
+                    {
+                        var toBePosted = JsonConvert.SerializeObject(obj);
+                        var requestPayload = System.Text.Encoding.UTF8.GetBytes(toBePosted);
+                        using (var stream = webReq.EndGetRequestStream(requestCallBack))
+                            stream.Write(requestPayload, 0, requestPayload.Length);
+                    }
+                    catch (Exception ex)
+                    {
+                        OnErrorOccured<TObjectType>(responseAction, ex as WebException ?? new WebException(ex.Message, ex));
+                        FireNetworkTrafficStoppedEvent();
+                        return;
+                    }
 
                     webReq.BeginGetResponse(AsyncResult =>
                     {
@@ -241,6 +269,7 @@ namespace Cloud.Crm.ExactOnline
                             var dataStream = httpWebResponse.GetResponseStream();
                             var reader = new StreamReader(dataStream);
                             var rawResponse = reader.ReadToEnd();
+                            httpWebResponse.Close();
 
                             var response = JsonConvert.DeserializeObject<TObjectType>(rawResponse
                                                    , new IsoDateTimeConverter() { Culture = new CultureInfo("nl-NL") });
@@ -253,7 +282,10 @@ namespace Cloud.Crm.ExactOnline
                         {
                             OnErrorOccured<TObjectType>(responseAction, webex);
                         }
-                        catch (Exception) { }
+                        catch (Exception ex)
+                        {
+                            OnErrorOccured<TObjectType>(responseAction, new WebException(ex.Message, ex));
+                        }
                         finally
                         {
                             FireNetworkTrafficStoppedEvent();

@@ -72,12 +72,13 @@ namespace Cloud.Crm.Unit4Multivers
                     }
                     catch (WebException ex)
                     {
-                        // Only WebExceptions reach the error path; any other failure, such as bad
-                        // JSON, is swallowed and the callback is never called.
+                        // Any other failure, such as bad JSON, reaches the error path wrapped in a
+                        // WebException below.
                         OnErrorOccured(responseAction, ex);
                     }
                     catch (Exception ex)
                     {
+                        OnErrorOccured(responseAction, new WebException(ex.Message, ex));
                     }
                     finally
                     {
@@ -140,6 +141,7 @@ namespace Cloud.Crm.Unit4Multivers
                     }
                     catch (Exception ex)
                     {
+                        OnErrorOccured(responseAction, new WebException(ex.Message, ex));
                     }
                     finally
                     {
@@ -170,16 +172,22 @@ namespace Cloud.Crm.Unit4Multivers
                 httpRequest.BeginGetRequestStream((ar) =>
                 {
                     var request = (HttpWebRequest)ar.AsyncState;
-                    // The body is serialized with default settings, while responses are read with
-                    // the Dutch date converter.
-                    var serializedObj = JsonConvert.SerializeObject(obj);
+                    try
+                    {
+                        // The body is serialized with default settings, while responses are read with
+                        // the Dutch date converter.
+                        var serializedObj = JsonConvert.SerializeObject(obj);
 
-                    var bytes = Encoding.UTF8.GetBytes(serializedObj);
-                    // Exceptions from serialization or writing here are outside any try block, so
-                    // they escape the callback, the stopped event is not raised and the caller is
-                    // not told.
-                    using (var postStream = request.EndGetRequestStream(ar))
-                        postStream.Write(bytes, 0, bytes.Length);
+                        var bytes = Encoding.UTF8.GetBytes(serializedObj);
+                        using (var postStream = request.EndGetRequestStream(ar))
+                            postStream.Write(bytes, 0, bytes.Length);
+                    }
+                    catch (Exception ex)
+                    {
+                        OnErrorOccured(responseAction, ex as WebException ?? new WebException(ex.Message, ex));
+                        this.FireNetworkTrafficStoppedEvent();
+                        return;
+                    }
 
                     request.BeginGetResponse((ar2) =>
                     {
@@ -187,10 +195,9 @@ namespace Cloud.Crm.Unit4Multivers
                         {
                             var httpResponse = (HttpWebResponse)request.EndGetResponse(ar2);
                             var stream = httpResponse.GetResponseStream();
-                            // The reader and response are never disposed on this path, unlike in
-                            // GET and DELETE.
                             StreamReader reader = new StreamReader(stream);
                             string temp = reader.ReadToEnd();
+                            httpResponse.Close();
                             var dataObject = JsonConvert.DeserializeObject<TObjectType>(temp,
                                                                                         new IsoDateTimeConverter()
                                                                                         {
@@ -205,6 +212,7 @@ namespace Cloud.Crm.Unit4Multivers
                         }
                         catch (Exception ex)
                         {
+                            OnErrorOccured(responseAction, new WebException(ex.Message, ex));
                         }
                         finally
                         {
@@ -233,19 +241,28 @@ namespace Cloud.Crm.Unit4Multivers
                                                httpRequest.BeginGetRequestStream((ar) =>
                                                                                      {
                                                                                          var request = (HttpWebRequest) ar.AsyncState;
-                                                                                         var serializedObj =
-                                                                                             JsonConvert.SerializeObject
-                                                                                                 (obj);
+                                                                                         try
+                                                                                         {
+                                                                                             var serializedObj =
+                                                                                                 JsonConvert.SerializeObject
+                                                                                                     (obj);
 
-                                                                                         var bytes =
-                                                                                             Encoding.UTF8.GetBytes(
-                                                                                                                   serializedObj);
-                                                                                         using (
-                                                                                             var postStream =
-                                                                                                 request.
-                                                                                                     EndGetRequestStream
-                                                                                                     (ar))
-                                                                                             postStream.Write(bytes, 0, bytes.Length);
+                                                                                             var bytes =
+                                                                                                 Encoding.UTF8.GetBytes(
+                                                                                                                       serializedObj);
+                                                                                             using (
+                                                                                                 var postStream =
+                                                                                                     request.
+                                                                                                         EndGetRequestStream
+                                                                                                         (ar))
+                                                                                                 postStream.Write(bytes, 0, bytes.Length);
+                                                                                         }
+                                                                                         catch (Exception ex)
+                                                                                         {
+                                                                                             OnErrorOccured(responseAction, ex as WebException ?? new WebException(ex.Message, ex));
+                                                                                             this.FireNetworkTrafficStoppedEvent();
+                                                                                             return;
+                                                                                         }
 
                                                                                          request.BeginGetResponse(
                                                                                              (ar2) =>
@@ -264,11 +281,13 @@ namespace Cloud.Crm.Unit4Multivers
                                                                                                      StreamReader reader =
                                                                                                          new
                                                                                                              StreamReader(stream);
+                                                                                                     var text = reader.ReadToEnd();
+                                                                                                     httpResponse.Close();
                                                                                                      var dataObject =
                                                                                                          JsonConvert.
                                                                                                              DeserializeObject
                                                                                                              <TObjectType>(
-                                                                                                              reader.ReadToEnd(),
+                                                                                                              text,
                                                                                                               new IsoDateTimeConverter
                                                                                                                   ()
                                                                                                               {
@@ -297,6 +316,7 @@ namespace Cloud.Crm.Unit4Multivers
                                                                                                  }
                                                                                                  catch (Exception ex)
                                                                                                  {
+                                                                                                     OnErrorOccured(responseAction, new WebException(ex.Message, ex));
                                                                                                  }
                                                                                                  finally
                                                                                                  {

@@ -100,9 +100,10 @@ namespace Cloud.Api.OAuth2.Authentication
             lock (_sync)
             {
                 _isAuthenticating = false;
-                // On failure the queued callbacks stay queued and are not invoked; they are served
-                // by the next successful authentication.
-                if (AuthenticationResult == null)
+                // On failure (null args) the queued callbacks stay queued and are not invoked, not
+                // even with a still held expired token; they are served by the next successful
+                // authentication.
+                if (e == null || AuthenticationResult == null)
                     return;
 
                 // Callbacks run inside the lock; a callback that starts another request on another
@@ -156,7 +157,7 @@ namespace Cloud.Api.OAuth2.Authentication
             {
                 // The code arrives URL-encoded from the redirect; it is unescaped here and
                 // re-escaped once by CreateQueryString, which avoids double encoding.
-                _code = Uri.UnescapeDataString(value);
+                _code = Uri.UnescapeDataString(value ?? String.Empty);
                 // Setting this property starts the token exchange straight away, so assigning the
                 // same code twice sends two exchanges.
                 ExchangeAuthorizationCodeForTokens(AuthorizationCode);
@@ -247,9 +248,17 @@ namespace Cloud.Api.OAuth2.Authentication
                 byte[] postBytes = new UTF8Encoding(false).GetBytes(content);
 
                 // get the request stream and write the post data into it
-                using (Stream requestStream = req.EndGetRequestStream(a))
+                try
                 {
-                    requestStream.Write(postBytes, 0, postBytes.Length);
+                    using (Stream requestStream = req.EndGetRequestStream(a))
+                    {
+                        requestStream.Write(postBytes, 0, postBytes.Length);
+                    }
+                }
+                catch (WebException)
+                {
+                    OnAuthenticated(null);
+                    return;
                 }
 
                 // asynchronously get a response
@@ -270,8 +279,8 @@ namespace Cloud.Api.OAuth2.Authentication
                         }
                         catch (WebException ex)
                         {
-                            // An error body is read and discarded; on a WebException no event is
-                            // raised, so queued callers keep waiting.
+                            // An error body is read and discarded; the event is raised with null
+                            // args, as for a failed refresh.
                             if (ex.Response != null)
                             {
                                 var str = ex.Response.GetResponseStream();
@@ -279,6 +288,7 @@ namespace Cloud.Api.OAuth2.Authentication
                                 sr.ReadToEnd();
                                 ex.Response.Close();
                             }
+                            OnAuthenticated(null);
                         }
                     }, request);
             },
@@ -339,6 +349,8 @@ namespace Cloud.Api.OAuth2.Authentication
                 }
                 catch (WebException)
                 {
+                    OnAuthenticated(null);
+                    return;
                 }
                 // asynchronously get a response
                 req.BeginGetResponse(
@@ -351,9 +363,12 @@ namespace Cloud.Api.OAuth2.Authentication
                             var sr = new StreamReader(str);
                             var data = sr.ReadToEnd();
                             response.Close();
-                            // The new result replaces the old one completely, including its
-                            // refresh token.
-                            _authenticationResult = Newtonsoft.Json.JsonConvert.DeserializeObject<AuthenticationResult>(data);
+                            // The new result replaces the old one; an answer without a refresh
+                            // token keeps the one just used.
+                            var result = Newtonsoft.Json.JsonConvert.DeserializeObject<AuthenticationResult>(data);
+                            if (String.IsNullOrEmpty(result.refresh_token))
+                                result.refresh_token = refreshToken;
+                            _authenticationResult = result;
                         }
                         catch (WebException ex)
                         {
