@@ -8,10 +8,10 @@ public class EWSTests
 {
     const string Url = "https://localhost/EWS/Exchange.asmx";
 
-    static ExchangeWebServices Create(string password, string serviceurl)
+    static ExchangeWebServices Create(string password, string serviceurl, string username = "jan@localhost")
     {
         var api = new ExchangeWebServices();
-        api.SetSettings("username=jan@localhost,password=" + password + ",serviceurl=" + serviceurl);
+        api.SetSettings("username=" + username + ",password=" + password + ",serviceurl=" + serviceurl);
         return api;
     }
 
@@ -27,6 +27,19 @@ public class EWSTests
     {
         Assert.Equal("Test failed. Please check your credentials", Create("wrong", Url).Test());
         Assert.StartsWith("Communication failed.", Create("wrong", "").Test());
+    }
+
+    [Fact]
+    public void Password_may_hold_an_equals_sign() => Assert.Equal("", Create("Zomer=2024", Url, "kim@localhost").Test());
+
+    [Fact]
+    public void Export_of_an_empty_folder_writes_the_labels()
+    {
+        string file = Path.GetTempFileName();
+        Assert.True(Create("Zomer=2024", Url, "kim@localhost").ExportData(file));
+        string[] lines = File.ReadAllLines(file);
+        File.Delete(file);
+        Assert.Single(lines);
     }
 
     [Fact]

@@ -24,6 +24,30 @@ public class ExactOnlineTests
     public void WrongRefreshTokenFailsTheTest() => Assert.Equal("Unable to contact Exact Online API.", Api("no-such-token").Test());
 
     [Fact]
+    public void TokenMayHoldEqualsSigns() => Assert.Equal("", Api("ZW9sLXJlZnJlc2gtYjY0=").Test());
+
+    [Theory]
+    [InlineData("Current Division: ")] // the divisions request fails
+    [InlineData("Add record: 1:")]     // division 302's accounts request fails
+    [InlineData("Add record: 4:")]     // the first contacts request fails
+    public void ExportFailsWhenARequestFails(string logged)
+    {
+        // the token is revoked once the line is logged, so every later request gets 401
+        var api = Api("eol-refresh-7f3a");
+        api.OnLog += log => { if (log.Contains(logged)) StubServer.SetData(StubServer.Data("exactonline").Replace("eol-refresh-7f3a", "revoked")); };
+        string file = Path.GetTempFileName();
+        try
+        {
+            Assert.False(api.ExportData(file));
+        }
+        finally
+        {
+            File.Delete(file);
+            StubServer.SetData(StubServer.Data("exactonline"));
+        }
+    }
+
+    [Fact]
     public void OneObjectServesManyCallsInARow()
     {
         // as in the host, which keeps the object: each sign-in must free its connection (Mono keeps 2 per host)

@@ -129,12 +129,12 @@ namespace DynamicsCRMDatasourceDll
         {
             Dictionary<string, string> d = new Dictionary<string, string>();
             // Settings arrive as comma-separated name=value pairs, so no value may contain a
-            // comma. A value containing '=' keeps only the text before its second '='.
+            // comma. Only the first '=' splits, so a value may contain '=' itself.
             string[] p = aSettings.Split(',');
 
             foreach (var s in p)
             {
-                var x = s.Split('=');
+                var x = s.Split(new char[] { '=' }, 2);
                 // An empty string or a pair without '=' throws IndexOutOfRangeException, and a
                 // repeated name makes Add throw. Either way, all three fields stay unchanged.
                 d.Add(x[0], x[1]);

@@ -119,6 +119,9 @@ namespace ExactOnlineDatasourceDll
 
     public string GetCommaText(int Count) {
       List<EOLExportRecord> records = getEOLRecords(Count);
+      // A failed request gives no records, and the caller gets "" as on its other failures.
+      if (records == null)
+        return "";
       // Row 1 holds the property names, row 2 the field map, then one row per record. The rows are
       // then joined as comma text again, so each row becomes one quoted field with its quotes
       // doubled. A row "a","b" becomes """a"",""b""".
@@ -129,6 +132,8 @@ namespace ExactOnlineDatasourceDll
     public List<string> GetRecords() {
       // 10000000 serves as a cap that is not reached in practice. This form has no field map row.
       List<EOLExportRecord> records = getEOLRecords(10000000);
+      if (records == null)
+        return null;
       List<string> listRecords = ExactOnlineExportRecordListToString(records);
       return listRecords;
     }
@@ -240,6 +245,8 @@ namespace ExactOnlineDatasourceDll
         _autoResetEvent = new AutoResetEvent(false);
         getDivisions();
         _autoResetEvent.WaitOne(TimeSpan.FromSeconds(5));
+        if (_divisions == null)
+          return null;
         foreach (Division d in _divisions) {
           // Key is the division code as text and is used as the division in the crm requests.
           // Value is the description.
@@ -252,6 +259,8 @@ namespace ExactOnlineDatasourceDll
     private List<EOLExportRecord> getEOLRecords(int Requested) {
       List<EOLExportRecord> result = new List<EOLExportRecord>();
       List<KeyValuePair<string,string>> divisions = GetDivisionsList();
+      if (divisions == null)
+        return null;
 
       int count = 0;
       bool ready = false;
@@ -260,11 +269,14 @@ namespace ExactOnlineDatasourceDll
         do {
           // A new event before each request means a Set left over from an earlier callback cannot
           // release this wait. The callback signals whatever _autoResetEvent holds when it runs.
-          // The wait is up to 600 seconds per page, and the code continues when it times out.
+          // The wait is up to 600 seconds per page. A page that fails or times out leaves
+          // _accounts null, and the whole read returns null.
           _autoResetEvent = new AutoResetEvent(false);
           _accounts = null;
           getAccounts(division.Key, _skipToken);
           _autoResetEvent.WaitOne(TimeSpan.FromSeconds(600));
+          if (_accounts == null)
+            return null;
           // Each division's paging loop only exits once _skipToken is empty. So the next
           // division's first request, and the contacts pass after the accounts pass, always start
           // without a skiptoken.
@@ -306,6 +318,8 @@ namespace ExactOnlineDatasourceDll
             _contacts = null;
             getContacts(division.Key, _skipToken);
             _autoResetEvent.WaitOne(TimeSpan.FromSeconds(600));
+            if (_contacts == null)
+              return null;
             allcontacts.AddRange(_contacts);
           } while (!string.IsNullOrEmpty(_skipToken));
           foreach (Cloud.Crm.ExactOnline.Model.Contact contact in allcontacts) {

@@ -147,8 +147,8 @@ namespace ExactOnlineDatasourceDll
                 if (!String.IsNullOrEmpty(currentDivision))
                 {
                     // The returned comma text ends up in errorMessage. It stays empty when the
-                    // test fails or there is no division, so the caller gets "" in those cases and
-                    // null only when no token is set.
+                    // test fails, there is no division or a request fails, so the caller gets ""
+                    // in those cases and null only when no token is set.
                     errorMessage = instance.GetCommaText(aCount);
                 }
                 else
@@ -179,9 +179,10 @@ namespace ExactOnlineDatasourceDll
 
             foreach (string item in aSettings.Split(','))
             {
-                // Each item must contain '=', or indexing [1] throws. A repeated key makes
-                // Dictionary.Add throw, and the settings already stored stay unchanged.
-                dict.Add(item.Split('=')[0], item.Split('=')[1]);
+                // Each item must contain '=', or indexing [1] throws. Only the first '=' splits, so a
+                // value may hold '=' itself. A repeated key makes Dictionary.Add throw, and the
+                // settings already stored stay unchanged.
+                dict.Add(item.Split(new char[] { '=' }, 2)[0], item.Split(new char[] { '=' }, 2)[1]);
             }
 
 

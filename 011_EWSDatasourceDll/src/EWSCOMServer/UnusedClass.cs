@@ -18,14 +18,14 @@ namespace EWSCOMServer
         #region CommonActions
         /// <summary>
         /// ConnectionString is comma-separated key=value pairs with case-sensitive keys. A pair
-        /// without '=' or a repeated key throws, and a value is cut at a second '='.
+        /// without '=' or a repeated key throws. Only the first '=' splits, so a value may hold '='.
         /// </summary>
         public void Connect(string ConnectionString, bool KeepAlive)
         {
             Dictionary<string, string> args = new Dictionary<string, string>();
             foreach (string argg in ConnectionString.Split(','))
             {
-                args.Add(argg.Split('=')[0], argg.Split('=')[1]);
+                args.Add(argg.Split(new char[] { '=' }, 2)[0], argg.Split(new char[] { '=' }, 2)[1]);
             }
 
             if (args.ContainsKey("username"))

@@ -115,7 +115,7 @@ namespace EWSDatasourceDll
 
             foreach (string s in aSettings.Split(','))
             {
-                d.Add(s.Split('=')[0], s.Split('=')[1]);
+                d.Add(s.Split(new char[] { '=' }, 2)[0], s.Split(new char[] { '=' }, 2)[1]);
             }
 
             if (d.ContainsKey("username"))

@@ -217,9 +217,9 @@ namespace EWSDatasourceDll
         }
 
         /// <summary>
-        /// Count of zero or less returns an empty list without calling the server. Each page is
-        /// added whole, so the result can exceed Count. For example, Count 1500 gives two pages of
-        /// 1000.
+        /// Count of zero or less, or an empty folder (whose page size of zero ItemView refuses),
+        /// returns an empty list without calling the server. Each page is added whole, so the
+        /// result can exceed Count. For example, Count 1500 gives two pages of 1000.
         /// </summary>
         private List<string> getContactRecordValues(int Count)
         {
@@ -228,7 +228,7 @@ namespace EWSDatasourceDll
             int offset = 0;
             int progress = 0;
 
-            while (moreitems && result.Count < Count)
+            while (moreitems && result.Count < Count && _contactsfolder.TotalCount > 0)
             {
                 var propcompletename = typeof(CompleteName).GetProperties();
                 var propPhoneNumbers = Enum.GetValues(typeof(PhoneNumberKey));
