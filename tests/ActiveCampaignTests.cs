@@ -111,6 +111,15 @@ public class ActiveCampaignTests
         }
     }
 
+    // In portions of 11 the buffer holds 20 contacts when the last page is read.
+    [Fact]
+    public void Replicate_hands_out_every_buffered_contact_after_the_last_page()
+    {
+        var run = new Run(new ActiveCampaignSimpleDatasource(), new DatasourceReplicateRequest { JsonDatasourceSettings = Good, PortionSize = 11 });
+        Assert.Equal(new[] { "Completed" }, run.Ends);
+        Assert.Equal(20, run.New.Count);
+    }
+
     [Fact]
     public void Replicate_ends_with_exactly_one_of_failed_or_cancelled_and_deletes_nothing_then()
     {

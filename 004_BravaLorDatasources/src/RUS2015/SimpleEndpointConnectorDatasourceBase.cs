@@ -102,6 +102,11 @@ namespace BravaLor.Datasources.RUS2015
                 // If there is no more endpoints, all endpoints is reades. 
                 if (connector.IsFinishedReadingEndpoint())
                 {
+                    // The finished endpoint's figures carry over into the overall ones.
+                    progress += endpointProgress;
+                    totalRecords += endpointTotalRecords;
+                    endpointProgress = 0;
+                    endpointTotalRecords = 0;
                     if (_endpointEnumerator.MoveNext())
                     {
                         connector.InitializeEndpoint(_endpointEnumerator.Current);
@@ -144,8 +149,7 @@ namespace BravaLor.Datasources.RUS2015
             // Endpoint progress replaces the last value rather than adding to it.
             endpointProgress = e.Progress;
             endpointTotalRecords = e.TotalRecords;
-            // Progress and totalRecords are never advanced here, so the sums equal the current
-            // endpoint's own figures.
+            // Progress and totalRecords hold the figures of the endpoints already finished.
             fireProgressInfo("Reading data from endpoint", progress + endpointProgress, totalRecords + endpointTotalRecords);
         }
     }

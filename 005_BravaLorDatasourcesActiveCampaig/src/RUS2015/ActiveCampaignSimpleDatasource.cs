@@ -151,12 +151,11 @@ namespace BravaLor.Datasources.ActiveCampaign.RUS2015
             // return the requested amount of new records
             int take = Portion;
             // Until all endpoints are done the buffer is known to hold at least Portion records,
-            // so taking Portion is safe.
+            // so taking Portion is safe. Reading finishes only once the buffer empties in this call.
             if (_endpointsDone)
             {
-                FinishedReading = true;
-
                 int dataCount = _data.Count;
+                FinishedReading = dataCount <= Portion;
                 if (dataCount < Portion)
                     take = dataCount;
             }

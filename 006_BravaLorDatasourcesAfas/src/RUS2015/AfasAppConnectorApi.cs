@@ -296,7 +296,7 @@ namespace BravaLor.Datasources.Afas.RUS2015
                         var message = sr.ReadToEnd();
                         sr.Close();
 
-                        throw new InvalidOperationException("API request failed. TBD");
+                        throw new InvalidOperationException(string.Format("API request failed with response: {0}", message), webex);
                     }
                 }
 

@@ -155,7 +155,7 @@ namespace BravaLor.Datasources.PipelineDeals.RUS2015
                             {
                                 totalResults = -1;
                             }
-                            switch (entries.Type)
+                            switch (entries?.Type)
                             {
                                 case JTokenType.Array:
                                     data.AddRange(entries);
@@ -166,8 +166,8 @@ namespace BravaLor.Datasources.PipelineDeals.RUS2015
                                     data.Add(entries);
                                     break;
 
-                                // Any other entries type adds nothing, so the page counts as short
-                                // and downloading stops.
+                                // Any other entries type, or none, adds nothing, so the page counts
+                                // as short and downloading stops.
                                 default:
                                     fireLog(DatasourceLogLevel.Error, "Unexpected results from API");
                                     break;

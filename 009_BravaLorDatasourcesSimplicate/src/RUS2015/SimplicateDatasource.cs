@@ -107,9 +107,8 @@ namespace BravaLor.Datasources.Simplicate.RUS2015
 
             var DatasourceFields = new List<DatasourceField>();
 
-            // First throws on an empty sequence, so an endpoint with no records makes field
-            // creation fail.
-            var data = Data.First();
+            // An endpoint with no records gives no fields.
+            var data = Data.FirstOrDefault();
 
             if (data != null)
             {

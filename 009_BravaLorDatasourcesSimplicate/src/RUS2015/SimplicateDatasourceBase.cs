@@ -85,8 +85,7 @@ namespace BravaLor.Datasources.Simplicate.RUS2015
             {
                 // get json from api
                 var json = ApiGetRequest(_settings.Url, _endpointApiRequest, _settings.ApiKey, _settings.ApiSecret, _offset, constApiLimit);
-                // A response without "data" leaves offset unchanged and sets no finish flag, so
-                // the same page is requested again.
+                // A response without "data" ends downloading, as a short page does.
                 var data = json["data"];
 
                 // check if json is valid
@@ -108,6 +107,8 @@ namespace BravaLor.Datasources.Simplicate.RUS2015
                     // add downloaded data to unprocessed data
                     _unprocessedData.AddRange(data);
                 }
+                else
+                    _finishedDownloading = true;
             }
 
             // Check hoeveel data we terug kunnen geven, maximaal Portion
