@@ -99,7 +99,7 @@ namespace BravaLor.Datasources.Carerix.RUS2015
             {
                 fireLog(DatasourceLogLevel.Error, $"WebException: {ex.Message}");
                 var response = ex.Response as HttpWebResponse;
-                if (response != null) { fireLog(DatasourceLogLevel.Error, "HTTP Status Code: " + (int)response.StatusCode); }
+                if (response != null) { fireLog(DatasourceLogLevel.Error, "HTTP Status Code: " + (int)response.StatusCode); response.Close(); }
                 // Rethrowing with "throw ex" resets the stack trace to this line.
                 throw ex;
             }

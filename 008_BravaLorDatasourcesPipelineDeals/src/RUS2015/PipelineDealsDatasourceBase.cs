@@ -186,6 +186,7 @@ namespace BravaLor.Datasources.PipelineDeals.RUS2015
                     if (response != null)
                     {
                         fireLog(DatasourceLogLevel.Error, "HTTP Status Code: " + (int)response.StatusCode);
+                        response.Close();
                     }
                     switch (ex.Status)
                     {
