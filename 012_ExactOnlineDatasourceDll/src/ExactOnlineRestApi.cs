@@ -182,7 +182,8 @@ namespace ExactOnlineDatasourceDll
                 // Each item must contain '=', or indexing [1] throws. Only the first '=' splits, so a
                 // value may hold '=' itself. A repeated key makes Dictionary.Add throw, and the
                 // settings already stored stay unchanged.
-                dict.Add(item.Split(new char[] { '=' }, 2)[0], item.Split(new char[] { '=' }, 2)[1]);
+                string[] pair = item.Split(new char[] { '=' }, 2);
+                dict.Add(pair[0], pair[1]);
             }
 
 

@@ -25,7 +25,8 @@ namespace EWSCOMServer
             Dictionary<string, string> args = new Dictionary<string, string>();
             foreach (string argg in ConnectionString.Split(','))
             {
-                args.Add(argg.Split(new char[] { '=' }, 2)[0], argg.Split(new char[] { '=' }, 2)[1]);
+                string[] pair = argg.Split(new char[] { '=' }, 2);
+                args.Add(pair[0], pair[1]);
             }
 
             if (args.ContainsKey("username"))

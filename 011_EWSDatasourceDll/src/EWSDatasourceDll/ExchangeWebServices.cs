@@ -115,7 +115,8 @@ namespace EWSDatasourceDll
 
             foreach (string s in aSettings.Split(','))
             {
-                d.Add(s.Split(new char[] { '=' }, 2)[0], s.Split(new char[] { '=' }, 2)[1]);
+                string[] pair = s.Split(new char[] { '=' }, 2);
+                d.Add(pair[0], pair[1]);
             }
 
             if (d.ContainsKey("username"))
