@@ -192,8 +192,8 @@ namespace DynamicsCRMDatasourceDll
                 return null;
             }
             // Every row is quoted a second time as it is joined, so inner quotes are doubled
-            // again.
-            return listToCommaText(list);
+            // again. Null means a later page failed.
+            return list == null ? null : listToCommaText(list);
         }
 
         String getFieldLabels()
@@ -224,7 +224,8 @@ namespace DynamicsCRMDatasourceDll
 
         /// <summary>
         /// Output order is header, optional field-type row, then account, contact and lead rows. A
-        /// failure on one entity is logged and skipped, and the rest still run.
+        /// failure on an entity's first page is logged and skipped, and the rest still run; a
+        /// failure on a later page makes the result null.
         /// </summary>
         List<String> getRecords(int Requested, int PageSize, bool IncludeMap)
         {
@@ -252,9 +253,9 @@ namespace DynamicsCRMDatasourceDll
                 {
                     result.AddRange(dynamicsCrmExportRecordsToString(accountList));
                 }
+                else
+                    return null;
 
-                // If getEntityRecords throws, Count is not advanced and the rows from pages
-                // already read are dropped.
                 Count += accountList.Count;
             }
             catch
@@ -275,6 +276,8 @@ namespace DynamicsCRMDatasourceDll
                     {
                         result.AddRange(dynamicsCrmExportRecordsToString(contactList));
                     }
+                    else
+                        return null;
 
                     Count += contactList.Count;
                 }
@@ -296,6 +299,8 @@ namespace DynamicsCRMDatasourceDll
                     {
                         result.AddRange(dynamicsCrmExportRecordsToString(leadList));
                     }
+                    else
+                        return null;
 
                     Count += leadList.Count;
                 }
@@ -401,8 +406,17 @@ namespace DynamicsCRMDatasourceDll
             {
                 
                 // The paging cookie from the previous page is sent with the next page number so
-                // the server continues where it stopped.
-                collection = _service.RetrieveMultiple(pagedQueryExpression);
+                // the server continues where it stopped. A later page that fails returns null, so
+                // the caller does not take this entity's rows as complete.
+                try
+                {
+                    collection = _service.RetrieveMultiple(pagedQueryExpression);
+                }
+                catch (Exception ex) when (pagedQueryExpression.PageInfo.PageNumber > 1)
+                {
+                    FireLog(ex.Message);
+                    return null;
+                }
 
                 // If Entities is null the loop never reaches a break and repeats the same request.
                 if(collection.Entities != null)
