@@ -107,10 +107,10 @@ namespace BravaLor.GeneralLib
             {
                 result.Format = NumberFormat.International;
                 // automatically detect country
-                CountryCodeDialRules.CountryDialRulesRecord cIndex = CountryCodeDialRules.GetCountryDialRulesFromDestinationNumber(phoneNumber);
-                result.CountryCode = cIndex.ListEntry;
-                info = "international format; CountryCode=" + result.CountryCode + " (" + cIndex.Name + ")";
-                result.LongDistanceAccessCode = CountryCodeDialRules.GetRuleDigits(cIndex.LongDistanceRule);
+                CountryCodeDialRules.CountryDialRulesRecord countryRules = CountryCodeDialRules.GetCountryDialRulesFromDestinationNumber(phoneNumber);
+                result.CountryCode = countryRules.ListEntry;
+                info = "international format; CountryCode=" + result.CountryCode + " (" + countryRules.Name + ")";
+                result.LongDistanceAccessCode = CountryCodeDialRules.GetRuleDigits(countryRules.LongDistanceRule);
                 // Skip the '+' and the detected country code digits. The remainder is the national
                 // number.
                 result.NationalNumberPart = phoneNumber.Substring(result.CountryCode.Length + 1);
@@ -170,10 +170,10 @@ namespace BravaLor.GeneralLib
                 }
             }
             // get access codes
-            CountryCodeDialRules.CountryDialRulesRecord cIndex = CountryCodeDialRules.GetCountryDialRules(countryCode);
-            this.internationalAccessCode = CountryCodeDialRules.GetRuleDigits(cIndex.InternationalRule);
-            this.longDistanceAccessCode = CountryCodeDialRules.GetRuleDigits(cIndex.LongDistanceRule);
-            this.countryName = cIndex.Name;
+            CountryCodeDialRules.CountryDialRulesRecord countryRules = CountryCodeDialRules.GetCountryDialRules(countryCode);
+            this.internationalAccessCode = CountryCodeDialRules.GetRuleDigits(countryRules.InternationalRule);
+            this.longDistanceAccessCode = CountryCodeDialRules.GetRuleDigits(countryRules.LongDistanceRule);
+            this.countryName = countryRules.Name;
             // get area code, but remove long distance prefix if it is included
             if (areaCode.IndexOf(this.longDistanceAccessCode) == 0)
             {
@@ -244,9 +244,9 @@ namespace BravaLor.GeneralLib
         {
             // The info and error texts are discarded, so an empty return value is the only sign of
             // failure.
-            string hold1 = "";
-            string hold2 = "";
-            return InternationalFormat(phoneNumber, out hold1, out hold2);
+            string info = "";
+            string error = "";
+            return InternationalFormat(phoneNumber, out info, out error);
         }
 
     }
