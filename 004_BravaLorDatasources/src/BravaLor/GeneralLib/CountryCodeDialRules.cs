@@ -14,7 +14,7 @@ namespace BravaLor.GeneralLib
         public class CountryDialRulesRecord
         {
             /// <summary>The country calling code, digits only (e.g. "49").</summary>
-            public string ListEntry = "";
+            public string CountryCode = "";
             public string Name = "";
             /// <summary>Dialling rule of a call abroad, e.g. "00EFG".</summary>
             public string InternationalRule = "";
@@ -40,7 +40,7 @@ namespace BravaLor.GeneralLib
                     {
                         continue;
                     }
-                    result.Add(new CountryDialRulesRecord() { Region = parts[0], ListEntry = parts[1], Name = parts[2], InternationalRule = parts[3], LongDistanceRule = parts[4] });
+                    result.Add(new CountryDialRulesRecord() { Region = parts[0], CountryCode = parts[1], Name = parts[2], InternationalRule = parts[3], LongDistanceRule = parts[4] });
                 }
             }
             return result;
@@ -53,7 +53,7 @@ namespace BravaLor.GeneralLib
         public static CountryDialRulesRecord GetCountryDialRules(string countryCode)
         {
             string code = new string(countryCode.Where(Char.IsDigit).ToArray()).TrimStart('0');
-            return records.Value.FirstOrDefault(r => r.ListEntry == code) ?? new CountryDialRulesRecord();
+            return records.Value.FirstOrDefault(r => r.CountryCode == code) ?? new CountryDialRulesRecord();
         }
 
         /// <summary>
@@ -67,7 +67,7 @@ namespace BravaLor.GeneralLib
             CountryDialRulesRecord result = new CountryDialRulesRecord();
             foreach (CountryDialRulesRecord r in records.Value)
             {
-                if (digits.StartsWith(r.ListEntry) && (r.ListEntry.Length > result.ListEntry.Length))
+                if (digits.StartsWith(r.CountryCode) && (r.CountryCode.Length > result.CountryCode.Length))
                 {
                     result = r;
                 }

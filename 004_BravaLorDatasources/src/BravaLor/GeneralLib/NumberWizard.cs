@@ -108,7 +108,7 @@ namespace BravaLor.GeneralLib
                 result.Format = NumberFormat.International;
                 // automatically detect country
                 CountryCodeDialRules.CountryDialRulesRecord countryRules = CountryCodeDialRules.GetCountryDialRulesFromDestinationNumber(phoneNumber);
-                result.CountryCode = countryRules.ListEntry;
+                result.CountryCode = countryRules.CountryCode;
                 info = "international format; CountryCode=" + result.CountryCode + " (" + countryRules.Name + ")";
                 result.LongDistanceAccessCode = CountryCodeDialRules.GetRuleDigits(countryRules.LongDistanceRule);
                 // Skip the '+' and the detected country code digits. The remainder is the national

@@ -14,7 +14,7 @@ namespace BravaLor.GeneralLib
             try
             {
                 RegionInfo region = new RegionInfo(CultureInfo.CreateSpecificCulture(CultureInfo.CurrentCulture.Name).Name);
-                return CountryCodeDialRules.GetCountryDialRulesFromRegion(region.TwoLetterISORegionName).ListEntry;
+                return CountryCodeDialRules.GetCountryDialRulesFromRegion(region.TwoLetterISORegionName).CountryCode;
             }
             catch (ArgumentException)
             {
