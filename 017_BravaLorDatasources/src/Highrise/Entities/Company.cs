@@ -19,14 +19,14 @@ namespace BravaLor.Datasources.Highrise.Entities
         // Telephone numbers
         public IEnumerable<PhoneNumber> PhoneNumbers { get; set; }
 
-        public Company(XContainer person)
+        public Company(XContainer company)
         {
-            Identifier = HighriseApiEndpoint.GetElementValue(person, "id");
-            DisplayName = HighriseApiEndpoint.GetElementValue(person, "name");
+            Identifier = HighriseApiEndpoint.GetElementValue(company, "id");
+            DisplayName = HighriseApiEndpoint.GetElementValue(company, "name");
             Type = "Company";
 
             // get contact-data
-            XContainer contactData = person.Element("contact-data");
+            XContainer contactData = company.Element("contact-data");
             // get phone numbers from contact-data
             XContainer phoneNumbers = contactData.Element("phone-numbers");
             // Deferred query: the PhoneNumber objects are rebuilt every time PhoneNumbers is
