@@ -117,13 +117,13 @@ namespace HighriseDatasourceDll
                 this.fireLog("token=" + (string.IsNullOrEmpty(token) ? "<empty>" : "***") + ", uri=" + uri);
 
                 // generate json conform settings
-                Highrise.HighriseApiSettings sett = new Highrise.HighriseApiSettings
+                Highrise.HighriseApiSettings settings = new Highrise.HighriseApiSettings
                 {
                     Token = token,
                     Uri = uri
                 };
 
-                this.JsonSettings = JsonConvert.SerializeObject(sett);
+                this.JsonSettings = JsonConvert.SerializeObject(settings);
                 this.fireLog("json settings created");
 
             }
