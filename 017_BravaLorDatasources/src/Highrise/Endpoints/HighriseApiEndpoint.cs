@@ -84,8 +84,7 @@ namespace BravaLor.Datasources.Highrise.Endpoints
                     using (var xmlReader = System.Xml.XmlReader.Create(webResponse.GetResponseStream()))
                     {
                         fireLog(Support.LogLevel.Trace, "Load XDocument");
-                        XDocument xmlData = XDocument.Load(xmlReader);
-                        return xmlData;
+                        return XDocument.Load(xmlReader);
                     }
                 }
 
