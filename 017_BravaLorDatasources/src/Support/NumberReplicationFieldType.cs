@@ -5,7 +5,7 @@ namespace BravaLor.Datasources.Support
     /// </summary>
     public enum NumberReplicationFieldType
     {
-        Custom = 67,
-        Searchfield = 83
+        Custom = 'C',
+        Searchfield = 'S'
     }
 }
