@@ -180,9 +180,7 @@ namespace BravaLor.Datasources.ActiveCampaign.RUS2015
                     fireLog(DatasourceLogLevel.Benchmark, string.Format("Response from json API: {0}",
                                                                     json));
                     // creates JSON-object from which request data can be read
-                    JToken jObject = JToken.Parse(json);
-
-                    return jObject;
+                    return JToken.Parse(json);
                 }
             }
             catch (WebException wex)
@@ -239,8 +237,7 @@ namespace BravaLor.Datasources.ActiveCampaign.RUS2015
             url.Query = queryParrameters.ToString();
 
             // sends request
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url.Uri);
-            return request;
+            return (HttpWebRequest)WebRequest.Create(url.Uri);
         }        
     }
 }
