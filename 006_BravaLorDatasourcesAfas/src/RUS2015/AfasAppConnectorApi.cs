@@ -17,7 +17,7 @@ namespace BravaLor.Datasources.Afas.RUS2015
     public class AfasAppConnectorApiSettings
     {
         /// <summary>
-        /// Createapiwebrequest forces https on port 443 and appends each request path straight onto
+        /// createApiWebRequest forces https on port 443 and appends each request path straight onto
         /// this value's path, so it should end with a slash.
         /// </summary>
         public string ProfitServicesUrl { get; set; }
