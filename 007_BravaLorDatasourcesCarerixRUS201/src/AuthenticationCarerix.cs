@@ -25,8 +25,7 @@ namespace BravaLor.Datasources.Carerix.RUS2015
             // Example: system "acme" and token "t1" encode the bytes of "acme:t1", so the result
             // is "YWNtZTp0MQ==".
             var authorizationHeaderBytes = Encoding.UTF8.GetBytes(systemName + ":" + accessToken);
-            var authorizationHeader = Convert.ToBase64String(authorizationHeaderBytes);
-            return authorizationHeader;
+            return Convert.ToBase64String(authorizationHeaderBytes);
         }
 
         public JToken GetApiDataBuilder(string endpointApiRequest, int startIndex, int maxResults, string authenticationHeader)

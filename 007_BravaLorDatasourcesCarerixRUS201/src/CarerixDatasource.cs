@@ -149,14 +149,13 @@ namespace BravaLor.Datasources.Carerix.RUS2015
                 // "@id" is the XML attribute on each row, kept with an "@" prefix by the
                 // XML-to-JSON conversion.
                 var Id = contact["@id"];
-                var PhNumber = phoneNumber;
                 JToken PhLable = phoneLabel;
                 var FirstName = contact["firstName"];
                 var LastName = contact["lastName"];
                 var Name = contact["name"];
 
                 if (Id != null) { Identifier = Id.Value<string>(); }
-                if (PhNumber != null) { PhoneNumber = PhNumber.Value<string>(); }
+                if (phoneNumber != null) { PhoneNumber = phoneNumber.Value<string>(); }
                 if (PhLable != null) { PhoneLabel = PhLable.Value<string>(); }
 
                 if (Id != null && endpointApiRequest != null)
