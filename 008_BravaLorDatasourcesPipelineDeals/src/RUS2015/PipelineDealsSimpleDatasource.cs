@@ -138,15 +138,15 @@ namespace BravaLor.Datasources.PipelineDeals.RUS2015
             // matches &&.
             while (_data.Count < Portion & !FinishedReadingEndpoint)
             {
-                var t = this.ReadNextDataFromPipelineDeals(Portion);
-                if (t != null)
+                var entries = this.ReadNextDataFromPipelineDeals(Portion);
+                if (entries != null)
                 {
                     // Entries are mapped by the endpoint that produced them, so this must run
                     // before the enumerator advances.
                     switch (_endpointEnumerator.Current.Name)
                     {
                         case "Companies":
-                            foreach (var record in t)
+                            foreach (var record in entries)
                             {
                                 // Each entry can yield up to five records, so _data may exceed
                                 // Portion; the surplus stays for the next call.
@@ -158,7 +158,7 @@ namespace BravaLor.Datasources.PipelineDeals.RUS2015
                             }
                             break;
                         case "People":
-                            foreach (var record in t)
+                            foreach (var record in entries)
                             {
                                 addIfValidRecord(new PipelineDealsPersonSimplePhoneRecord(record, "fax"));
                                 addIfValidRecord(new PipelineDealsPersonSimplePhoneRecord(record, "home_phone"));
