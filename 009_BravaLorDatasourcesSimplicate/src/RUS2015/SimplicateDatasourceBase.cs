@@ -139,7 +139,7 @@ namespace BravaLor.Datasources.Simplicate.RUS2015
         protected void TestConnection(string BaseUrl, string ApiKey, string ApiSecret)
         {
             fireProgressInfo("Connect to Simplicate API");
-            var json = ApiGetRequest(BaseUrl, "/api/v2/crm/myorganizationprofile.json", ApiKey, ApiSecret);
+            ApiGetRequest(BaseUrl, "/api/v2/crm/myorganizationprofile.json", ApiKey, ApiSecret);
         }
 
         /// <summary>

@@ -140,7 +140,7 @@ namespace BravaLor.Datasources.Simplicate.RUS2015
 
         protected override object DatasourceGetInfo(string JsonDatasourceGetInfoRequest)
         {
-            return Endpoints.Select(e => e.Name).ToArray(); ;
+            return Endpoints.Select(e => e.Name).ToArray();
         }
 
         protected override string DatasourceInitialize(string JsonDatasourceSettings, bool FullImport)
