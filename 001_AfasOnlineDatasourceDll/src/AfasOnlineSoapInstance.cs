@@ -107,8 +107,7 @@ namespace AfasOnlineDatasourceDll
             {
                 fields.Add(p.Name);
             }
-            string result = listToCommaText(fields);
-            return result;
+            return listToCommaText(fields);
         }
 
         private string getFieldMap()
@@ -116,8 +115,7 @@ namespace AfasOnlineDatasourceDll
             List<string> fields = new List<string>();
             foreach (string fm in fieldMap)
                 fields.Add(fm);
-            string result = listToCommaText(fields);
-            return result;
+            return listToCommaText(fields);
         }
 
 
@@ -178,10 +176,7 @@ namespace AfasOnlineDatasourceDll
             }
             // Duplicates are whole rows compared as text, so two contacts count as one only when
             // every column, ExportType included, matches exactly.
-            List<string> rtd = rt.Distinct().ToList();
-
-
-            return rtd;
+            return rt.Distinct().ToList();
         }
 
         private List<AfasOnlineExportRecord> getEasyLinkPersonenRecords()
