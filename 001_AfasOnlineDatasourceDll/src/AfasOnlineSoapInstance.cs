@@ -145,10 +145,10 @@ namespace AfasOnlineDatasourceDll
             if (Count > 0)
             {
                 FireLog("Remaining amount of records: " + Count);
-                List<string> recordset2 = afasOnlineExportRecordsToString(getEasyLinkPersonenRecords());
-                FireLog("Found non-duplicate Persons: " + recordset2.Count);
+                List<string> PersonRecords = afasOnlineExportRecordsToString(getEasyLinkPersonenRecords());
+                FireLog("Found non-duplicate Persons: " + PersonRecords.Count);
 
-                records.AddRange(recordset2.Take(Count));
+                records.AddRange(PersonRecords.Take(Count));
             }//if
 
             return records;
