@@ -236,8 +236,7 @@ namespace AfasProfit2014DatasourceDll
                 Values.Add(PI.Name);
             }
 
-            string result = ListToCommaText(Values);
-            return result;
+            return ListToCommaText(Values);
         }
         
         private string getFieldMap()
@@ -248,12 +247,10 @@ namespace AfasProfit2014DatasourceDll
                 Values.Add(Value);
             }
 
-            string result = ListToCommaText(Values);
-            return result;
+            return ListToCommaText(Values);
         }
 
         private List<string> AfasProfit2014ExportRecordsToString(List<AfasProfit2014ExportRecord> records){
-            string s;
             List<string> rows = new List<string>();
             List<string> row_list;
 
@@ -271,8 +268,7 @@ namespace AfasProfit2014DatasourceDll
                 row_list.Add(r.Phone5);
                 row_list.Add(r.Phone6);
                 row_list.Add(r.ExportType);
-                s = ListToCommaText(row_list);
-                rows.Add(s);
+                rows.Add(ListToCommaText(row_list));
                 row_list = null;
             }
 
