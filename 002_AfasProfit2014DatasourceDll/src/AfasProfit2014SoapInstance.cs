@@ -330,7 +330,7 @@ namespace AfasProfit2014DatasourceDll
         {
             
      
-                List<AfasProfit2014ExportRecord> lst = new List<AfasProfit2014ExportRecord>();
+                List<AfasProfit2014ExportRecord> records = new List<AfasProfit2014ExportRecord>();
 
                 string options;
                 string result;
@@ -383,7 +383,7 @@ namespace AfasProfit2014DatasourceDll
                             FireLog("Add record: Id=" + exportRecord.Id + ", Name="+exportRecord.Name);
                             
                             
-                            lst.Add(exportRecord);
+                            records.Add(exportRecord);
                         }
                     }else
                     {
@@ -404,7 +404,7 @@ namespace AfasProfit2014DatasourceDll
                     return null;
                 }
 
-            return lst;
+            return records;
             
         }
 
