@@ -44,112 +44,112 @@ namespace DynamicsCRMDatasourceDll
         public bool ExportData(string aFileName)
         {
             FireLog("Start Export");
-            bool r = false;
+            bool result = false;
 
-            DynamicsCRMSdkInstance i = new DynamicsCRMSdkInstance();
-            i.OnLog += new LogEventHandler(OnLogDynamicsCRMSdkInstance);
-            i.OnProgress += new ProgressEventHandler(OnProgressDynamicsCRMSdkInstance);
+            DynamicsCRMSdkInstance instance = new DynamicsCRMSdkInstance();
+            instance.OnLog += new LogEventHandler(OnLogDynamicsCRMSdkInstance);
+            instance.OnProgress += new ProgressEventHandler(OnProgressDynamicsCRMSdkInstance);
 
-            if (i.EnterCredentials(_username, _password, _serviceurl))
+            if (instance.EnterCredentials(_username, _password, _serviceurl))
             {
                 FireLog("EnterCredentials success");
                 // Fetches at most one million records. Null means the fetch failed, while an empty
                 // list still writes an empty file.
-                List<string> l = i.GetRecordsList(1000000);
+                List<string> records = instance.GetRecordsList(1000000);
 
-                if (l != null)
+                if (records != null)
                 {
                     FireLog("GetRecords success");
                     FireLog("Write to file: '" + aFileName + "'");
 
                     try
                     {
-                        System.IO.File.WriteAllLines(aFileName, l);
+                        System.IO.File.WriteAllLines(aFileName, records);
                         FireLog("Write to file: '" + aFileName + "' succes");
 
-                        r = true;
+                        result = true;
                     }
                     catch (Exception ex)
                     {
                         FireLog("Write to file: '" + aFileName + "' failed, Exception: " + ex.Message);
-                        r = false;
+                        result = false;
                     }
                 }
                 else
                 {
                     FireLog("GetRecords failed");
-                    r = false;
+                    result = false;
                 }
             }
             else
             {
                 FireLog("EnterCredentials failed");
-                r = false;
+                result = false;
             }
 
             FireLog("End Export");
 
             // Removing a newly created delegate works because delegates with the same target and
             // method compare equal.
-            i.OnLog -= new LogEventHandler(OnLogDynamicsCRMSdkInstance);
-            i.OnProgress -= new ProgressEventHandler(OnProgressDynamicsCRMSdkInstance);
+            instance.OnLog -= new LogEventHandler(OnLogDynamicsCRMSdkInstance);
+            instance.OnProgress -= new ProgressEventHandler(OnProgressDynamicsCRMSdkInstance);
 
-            return r;
+            return result;
         }
 
         public string RequestData(int aCount)
         {
             FireLog("Start RequestData");
-            string r = "";
+            string result = "";
 
-            DynamicsCRMSdkInstance i = new DynamicsCRMSdkInstance();
-            i.OnLog += new LogEventHandler(OnLogDynamicsCRMSdkInstance);
-            i.OnProgress += new ProgressEventHandler(OnProgressDynamicsCRMSdkInstance);
+            DynamicsCRMSdkInstance instance = new DynamicsCRMSdkInstance();
+            instance.OnLog += new LogEventHandler(OnLogDynamicsCRMSdkInstance);
+            instance.OnProgress += new ProgressEventHandler(OnProgressDynamicsCRMSdkInstance);
 
-            if (i.EnterCredentials(_username, _password, _serviceurl))
+            if (instance.EnterCredentials(_username, _password, _serviceurl))
             {
                 FireLog("EnterCredentials success");
-                r = i.GetCommaTextRecords(aCount);
+                result = instance.GetCommaTextRecords(aCount);
             }
             else
             {
                 FireLog("EnterCredentials failed");
-                r = "";
+                result = "";
             }
 
             FireLog("End RequestData");
 
-            i.OnLog -= new LogEventHandler(OnLogDynamicsCRMSdkInstance);
-            i.OnProgress -= new ProgressEventHandler(OnProgressDynamicsCRMSdkInstance);
+            instance.OnLog -= new LogEventHandler(OnLogDynamicsCRMSdkInstance);
+            instance.OnProgress -= new ProgressEventHandler(OnProgressDynamicsCRMSdkInstance);
 
-            return r;
+            return result;
         }
 
         public void SetSettings(string aSettings)
         {
-            Dictionary<string, string> d = new Dictionary<string, string>();
+            Dictionary<string, string> settings = new Dictionary<string, string>();
             // Settings arrive as comma-separated name=value pairs, so no value may contain a
             // comma. Only the first '=' splits, so a value may contain '=' itself.
-            string[] p = aSettings.Split(',');
+            string[] entries = aSettings.Split(',');
 
-            foreach (var s in p)
+            foreach (var entry in entries)
             {
-                var x = s.Split(new char[] { '=' }, 2);
+                var keyValue = entry.Split(new char[] { '=' }, 2);
                 // An empty string or a pair without '=' throws IndexOutOfRangeException, and a
                 // repeated name makes Add throw. Either way, all three fields stay unchanged.
-                d.Add(x[0], x[1]);
+                settings.Add(keyValue[0], keyValue[1]);
             }
 
             // Names not supplied keep their previous values, so settings can be sent over several
             // calls.
-            if (d.ContainsKey("username"))
-                _username = d["username"];
+            if (settings.ContainsKey("username"))
+                _username = settings["username"];
 
-            if (d.ContainsKey("password"))
-                _password = d["password"];
+            if (settings.ContainsKey("password"))
+                _password = settings["password"];
 
-            if (d.ContainsKey("serviceurl"))
-                _serviceurl = d["serviceurl"];
+            if (settings.ContainsKey("serviceurl"))
+                _serviceurl = settings["serviceurl"];
         }
 
         /// <summary>
@@ -158,35 +158,35 @@ namespace DynamicsCRMDatasourceDll
         /// </summary>
         public string Test()
         {
-            string r = "";
+            string result = "";
 
             FireLog("Starting test");
 
-            DynamicsCRMSdkInstance i = new DynamicsCRMSdkInstance();
-            i.OnLog += new LogEventHandler(OnLogDynamicsCRMSdkInstance);
+            DynamicsCRMSdkInstance instance = new DynamicsCRMSdkInstance();
+            instance.OnLog += new LogEventHandler(OnLogDynamicsCRMSdkInstance);
 
-            if (i.EnterCredentials(_username, _password, _serviceurl))
+            if (instance.EnterCredentials(_username, _password, _serviceurl))
             {
                 FireLog("EnterCredentials success");
 
                 FireLog("Test Getrecord");
-                List<string> l = i.GetRecordsList(1);
+                List<string> records = instance.GetRecordsList(1);
 
-                if (l == null)
+                if (records == null)
                 {
-                    r = "Test failed. Please check your credentials";
-                    FireLog("Test unsuccesfull: " + r);
+                    result = "Test failed. Please check your credentials";
+                    FireLog("Test unsuccesfull: " + result);
                 }
             }
             else
             {
-                r = "Communication failed. Make sure that Windows Identity Framework KB974405 is installed. Also check your serviceurl settings.\n\nThe Organization Service url can be found in Dynamics CRM Online via:\nSettings > Customizations > Developer Resources";
-                FireLog("Test unsuccesfull: " + r);
+                result = "Communication failed. Make sure that Windows Identity Framework KB974405 is installed. Also check your serviceurl settings.\n\nThe Organization Service url can be found in Dynamics CRM Online via:\nSettings > Customizations > Developer Resources";
+                FireLog("Test unsuccesfull: " + result);
             }
 
-            i.OnLog -= new LogEventHandler(OnLogDynamicsCRMSdkInstance);
+            instance.OnLog -= new LogEventHandler(OnLogDynamicsCRMSdkInstance);
 
-            return r;
+            return result;
         }
 
         #endregion methods
