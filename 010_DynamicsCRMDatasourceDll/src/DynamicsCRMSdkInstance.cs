@@ -150,26 +150,26 @@ namespace DynamicsCRMDatasourceDll
 
             foreach (DynamicsCRMSExportRecord record in records)
             {
-                List<String> x = new List<string>();
-                x.Add(record.Id);
-                x.Add(record.Name);
-                x.Add(record.Info);
-                x.Add(record.Phone1);
-                x.Add(record.Phone2);
-                x.Add(record.Phone3);
-                x.Add(record.Phone4);
-                x.Add(record.Phone5);
-                x.Add(record.Phone6);
-                x.Add(record.Phone7);
-                x.Add(record.Phone8);
-                x.Add(record.Phone9);
-                x.Add(record.Phone10);
-                x.Add(record.Phone11);
-                x.Add(record.Phone12);
-                x.Add(record.Phone13);
-                x.Add(record.Phone14);
-                x.Add(record.Entity);
-                result.Add(listToCommaText(x));
+                List<String> values = new List<string>();
+                values.Add(record.Id);
+                values.Add(record.Name);
+                values.Add(record.Info);
+                values.Add(record.Phone1);
+                values.Add(record.Phone2);
+                values.Add(record.Phone3);
+                values.Add(record.Phone4);
+                values.Add(record.Phone5);
+                values.Add(record.Phone6);
+                values.Add(record.Phone7);
+                values.Add(record.Phone8);
+                values.Add(record.Phone9);
+                values.Add(record.Phone10);
+                values.Add(record.Phone11);
+                values.Add(record.Phone12);
+                values.Add(record.Phone13);
+                values.Add(record.Phone14);
+                values.Add(record.Entity);
+                result.Add(listToCommaText(values));
             }
 
             return result;
@@ -214,9 +214,9 @@ namespace DynamicsCRMDatasourceDll
         {
             List<String> result = new List<string>();
 
-            foreach (String x in fieldMap)
+            foreach (String code in fieldMap)
             {
-                result.Add(x);
+                result.Add(code);
             }
 
             return listToCommaText(result);
@@ -425,77 +425,77 @@ namespace DynamicsCRMDatasourceDll
 
                     foreach (Entity et in collection.Entities)
                     {
-                        DynamicsCRMSExportRecord x = new DynamicsCRMSExportRecord();
+                        DynamicsCRMSExportRecord record = new DynamicsCRMSExportRecord();
 
                         switch (Entity)
                         {
                             case EntityName.account:
-                                x.Id = entityAttributeAsString(et, "accountid");
-                                x.Name = entityAttributeAsString(et, "name");
+                                record.Id = entityAttributeAsString(et, "accountid");
+                                record.Name = entityAttributeAsString(et, "name");
                                 // Only accounts fill Info; contacts and leads leave it null, which
                                 // becomes an empty quoted field.
-                                x.Info = entityAttributeAsString(et, "accountnumber");
-                                x.Phone1 = entityAttributeAsString(et, "address1_fax");
-                                x.Phone2 = entityAttributeAsString(et, "address1_telephone1");
-                                x.Phone3 = entityAttributeAsString(et, "address1_telephone2");
-                                x.Phone4 = entityAttributeAsString(et, "address1_telephone3");
-                                x.Phone5 = entityAttributeAsString(et, "address2_fax");
-                                x.Phone6 = entityAttributeAsString(et, "address2_telephone1");
-                                x.Phone7 = entityAttributeAsString(et, "address2_telephone2");
-                                x.Phone8 = entityAttributeAsString(et, "address2_telephone3");
-                                x.Phone9 = entityAttributeAsString(et, "telephone1");
-                                x.Phone10 = entityAttributeAsString(et, "telephone2");
-                                x.Phone11 = entityAttributeAsString(et, "telephone3");
-                                x.Phone12 = entityAttributeAsString(et, "fax");
+                                record.Info = entityAttributeAsString(et, "accountnumber");
+                                record.Phone1 = entityAttributeAsString(et, "address1_fax");
+                                record.Phone2 = entityAttributeAsString(et, "address1_telephone1");
+                                record.Phone3 = entityAttributeAsString(et, "address1_telephone2");
+                                record.Phone4 = entityAttributeAsString(et, "address1_telephone3");
+                                record.Phone5 = entityAttributeAsString(et, "address2_fax");
+                                record.Phone6 = entityAttributeAsString(et, "address2_telephone1");
+                                record.Phone7 = entityAttributeAsString(et, "address2_telephone2");
+                                record.Phone8 = entityAttributeAsString(et, "address2_telephone3");
+                                record.Phone9 = entityAttributeAsString(et, "telephone1");
+                                record.Phone10 = entityAttributeAsString(et, "telephone2");
+                                record.Phone11 = entityAttributeAsString(et, "telephone3");
+                                record.Phone12 = entityAttributeAsString(et, "fax");
                                 // Accounts use Phone1 to Phone12, contacts Phone1 to Phone14 and
                                 // leads Phone1 to Phone13; unused slots become empty quoted
                                 // fields.
-                                x.Entity = Entity.ToString();
+                                record.Entity = Entity.ToString();
                                 break;
 
                             case EntityName.contact:
-                                x.Id = entityAttributeAsString(et, "contactid");
-                                x.Name = entityAttributeAsString(et, "fullname");
-                                x.Phone1 = entityAttributeAsString(et, "address1_fax");
-                                x.Phone2 = entityAttributeAsString(et, "address1_telephone1");
-                                x.Phone3 = entityAttributeAsString(et, "address1_telephone2");
-                                x.Phone4 = entityAttributeAsString(et, "address1_telephone3");
-                                x.Phone5 = entityAttributeAsString(et, "address2_fax");
-                                x.Phone6 = entityAttributeAsString(et, "address2_telephone1");
-                                x.Phone7 = entityAttributeAsString(et, "address2_telephone2");
-                                x.Phone8 = entityAttributeAsString(et, "address2_telephone3");
-                                x.Phone9 = entityAttributeAsString(et, "assistantphone");
-                                x.Phone10 = entityAttributeAsString(et, "mobilephone");
-                                x.Phone11 = entityAttributeAsString(et, "telephone1");
-                                x.Phone12 = entityAttributeAsString(et, "telephone2");
-                                x.Phone13 = entityAttributeAsString(et, "telephone3");
-                                x.Phone14 = entityAttributeAsString(et, "fax");
-                                x.Entity = Entity.ToString();
+                                record.Id = entityAttributeAsString(et, "contactid");
+                                record.Name = entityAttributeAsString(et, "fullname");
+                                record.Phone1 = entityAttributeAsString(et, "address1_fax");
+                                record.Phone2 = entityAttributeAsString(et, "address1_telephone1");
+                                record.Phone3 = entityAttributeAsString(et, "address1_telephone2");
+                                record.Phone4 = entityAttributeAsString(et, "address1_telephone3");
+                                record.Phone5 = entityAttributeAsString(et, "address2_fax");
+                                record.Phone6 = entityAttributeAsString(et, "address2_telephone1");
+                                record.Phone7 = entityAttributeAsString(et, "address2_telephone2");
+                                record.Phone8 = entityAttributeAsString(et, "address2_telephone3");
+                                record.Phone9 = entityAttributeAsString(et, "assistantphone");
+                                record.Phone10 = entityAttributeAsString(et, "mobilephone");
+                                record.Phone11 = entityAttributeAsString(et, "telephone1");
+                                record.Phone12 = entityAttributeAsString(et, "telephone2");
+                                record.Phone13 = entityAttributeAsString(et, "telephone3");
+                                record.Phone14 = entityAttributeAsString(et, "fax");
+                                record.Entity = Entity.ToString();
                                 break;
 
                             case EntityName.lead:
-                                x.Id = entityAttributeAsString(et, leadColumns[0]);
-                                x.Name = entityAttributeAsString(et, leadColumns[1]);
-                                x.Phone1 = entityAttributeAsString(et, leadColumns[2]);
-                                x.Phone2 = entityAttributeAsString(et, leadColumns[3]);
-                                x.Phone3 = entityAttributeAsString(et, leadColumns[4]);
-                                x.Phone4 = entityAttributeAsString(et, leadColumns[5]);
-                                x.Phone5 = entityAttributeAsString(et, leadColumns[6]);
-                                x.Phone6 = entityAttributeAsString(et, leadColumns[7]);
-                                x.Phone7 = entityAttributeAsString(et, leadColumns[8]);
-                                x.Phone8 = entityAttributeAsString(et, leadColumns[9]);
-                                x.Phone9 = entityAttributeAsString(et, leadColumns[10]);
-                                x.Phone10 = entityAttributeAsString(et, leadColumns[11]);
-                                x.Phone11 = entityAttributeAsString(et, leadColumns[12]);
-                                x.Phone12 = entityAttributeAsString(et, leadColumns[13]);
-                                x.Phone13 = entityAttributeAsString(et, leadColumns[14]);
-                                x.Entity = Entity.ToString();
+                                record.Id = entityAttributeAsString(et, leadColumns[0]);
+                                record.Name = entityAttributeAsString(et, leadColumns[1]);
+                                record.Phone1 = entityAttributeAsString(et, leadColumns[2]);
+                                record.Phone2 = entityAttributeAsString(et, leadColumns[3]);
+                                record.Phone3 = entityAttributeAsString(et, leadColumns[4]);
+                                record.Phone4 = entityAttributeAsString(et, leadColumns[5]);
+                                record.Phone5 = entityAttributeAsString(et, leadColumns[6]);
+                                record.Phone6 = entityAttributeAsString(et, leadColumns[7]);
+                                record.Phone7 = entityAttributeAsString(et, leadColumns[8]);
+                                record.Phone8 = entityAttributeAsString(et, leadColumns[9]);
+                                record.Phone9 = entityAttributeAsString(et, leadColumns[10]);
+                                record.Phone10 = entityAttributeAsString(et, leadColumns[11]);
+                                record.Phone11 = entityAttributeAsString(et, leadColumns[12]);
+                                record.Phone12 = entityAttributeAsString(et, leadColumns[13]);
+                                record.Phone13 = entityAttributeAsString(et, leadColumns[14]);
+                                record.Entity = Entity.ToString();
                                 break;
                         }
 
-                        FireLog("Add " + Entity.ToString() + ": " + x.Id + ", " + x.Name);
+                        FireLog("Add " + Entity.ToString() + ": " + record.Id + ", " + record.Name);
 
-                        result.Add(x);
+                        result.Add(record);
 
                         // Count is incremented before the check, so the record that reaches
                         // Requested is still added.
