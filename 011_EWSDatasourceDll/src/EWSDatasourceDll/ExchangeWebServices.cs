@@ -30,80 +30,80 @@ namespace EWSDatasourceDll
         public bool ExportData(string aFileName)
         {
             FireLog("Start Export");
-            bool r = false;
+            bool result = false;
 
-            ExchangeWebServicesInstance i = new ExchangeWebServicesInstance();
-            i.OnLog += new LogEventHandler(OnLogExchangeWebServicesInstance);
-            i.OnProgress += new ProgressEventHandler(OnProgressExchangeWebServicesInstance);
+            ExchangeWebServicesInstance instance = new ExchangeWebServicesInstance();
+            instance.OnLog += new LogEventHandler(OnLogExchangeWebServicesInstance);
+            instance.OnProgress += new ProgressEventHandler(OnProgressExchangeWebServicesInstance);
 
-            if (i.GetServiceBinding(_username, _password, _serviceurl) && i.BindContactsFolder())
+            if (instance.GetServiceBinding(_username, _password, _serviceurl) && instance.BindContactsFolder())
             {
                 FireLog("GetServiceBinding success");
-                List<string> l = i.GetRecords(1000000);
+                List<string> records = instance.GetRecords(1000000);
 
-                if (l != null)
+                if (records != null)
                 {
                     FireLog("GetRecords success");
                     FireLog("Write to file: '" + aFileName + "'");
 
                     try
                     {
-                        System.IO.File.WriteAllLines(aFileName, l);
+                        System.IO.File.WriteAllLines(aFileName, records);
                         FireLog("Write to file: '" + aFileName + "' succes");
-                        r = true;
+                        result = true;
                     }
                     catch (Exception ex)
                     {
                         FireLog("Write to file: '" + aFileName + "' failed, Exception: " + ex.Message);
-                        r = false;
+                        result = false;
                     }
                 }
                 else
                 {
                     FireLog("GetRecords failed");
-                    r = false;
+                    result = false;
                 }
             }
             else
             {
                 FireLog("GetServiceBinding failed");
-                r = false;
+                result = false;
             }
 
             FireLog("End Export");
 
-            i.OnLog -= new LogEventHandler(OnLogExchangeWebServicesInstance);
-            i.OnProgress -= new ProgressEventHandler(OnProgressExchangeWebServicesInstance);
+            instance.OnLog -= new LogEventHandler(OnLogExchangeWebServicesInstance);
+            instance.OnProgress -= new ProgressEventHandler(OnProgressExchangeWebServicesInstance);
 
-            return r;
+            return result;
         }
 
         public string RequestData(int aCount)
         {
             FireLog("Start RequestData");
-            string r = "";
+            string result = "";
 
-            ExchangeWebServicesInstance i = new ExchangeWebServicesInstance();
-            i.OnLog += new LogEventHandler(OnLogExchangeWebServicesInstance);
-            i.OnProgress += new ProgressEventHandler(OnProgressExchangeWebServicesInstance);
+            ExchangeWebServicesInstance instance = new ExchangeWebServicesInstance();
+            instance.OnLog += new LogEventHandler(OnLogExchangeWebServicesInstance);
+            instance.OnProgress += new ProgressEventHandler(OnProgressExchangeWebServicesInstance);
 
-            if (i.GetServiceBinding(_username, _password, _serviceurl) && i.BindContactsFolder())
+            if (instance.GetServiceBinding(_username, _password, _serviceurl) && instance.BindContactsFolder())
             {
                 FireLog("GetServiceBinding success");
-                r = i.GetCommaTextRecords(aCount);
+                result = instance.GetCommaTextRecords(aCount);
             }
             else
             {
                 FireLog("GetServiceBinding failed");
-                r = "";
+                result = "";
             }
 
             FireLog("End RequestData");
 
-            i.OnLog -= new LogEventHandler(OnLogExchangeWebServicesInstance);
-            i.OnProgress -= new ProgressEventHandler(OnProgressExchangeWebServicesInstance);
+            instance.OnLog -= new LogEventHandler(OnLogExchangeWebServicesInstance);
+            instance.OnProgress -= new ProgressEventHandler(OnProgressExchangeWebServicesInstance);
 
-            return r;
+            return result;
         }
 
         /// <summary>
@@ -111,22 +111,22 @@ namespace EWSDatasourceDll
         /// </summary>
         public void SetSettings(string aSettings)
         {
-            Dictionary<string, string> d = new Dictionary<string, string>();
+            Dictionary<string, string> settings = new Dictionary<string, string>();
 
-            foreach (string s in aSettings.Split(','))
+            foreach (string entry in aSettings.Split(','))
             {
-                string[] pair = s.Split(new char[] { '=' }, 2);
-                d.Add(pair[0], pair[1]);
+                string[] pair = entry.Split(new char[] { '=' }, 2);
+                settings.Add(pair[0], pair[1]);
             }
 
-            if (d.ContainsKey("username"))
-                _username = d["username"];
+            if (settings.ContainsKey("username"))
+                _username = settings["username"];
 
-            if (d.ContainsKey("password"))
-                _password = d["password"];
+            if (settings.ContainsKey("password"))
+                _password = settings["password"];
 
-            if (d.ContainsKey("serviceurl"))
-                _serviceurl = d["serviceurl"];
+            if (settings.ContainsKey("serviceurl"))
+                _serviceurl = settings["serviceurl"];
         }
 
         /// <summary>
@@ -134,32 +134,32 @@ namespace EWSDatasourceDll
         /// </summary>
         public string Test()
         {
-            string r = "";
+            string result = "";
 
             FireLog("Starting test");
 
-            ExchangeWebServicesInstance i = new ExchangeWebServicesInstance();
-            i.OnLog += new LogEventHandler(OnLogExchangeWebServicesInstance);
+            ExchangeWebServicesInstance instance = new ExchangeWebServicesInstance();
+            instance.OnLog += new LogEventHandler(OnLogExchangeWebServicesInstance);
 
-            if (i.GetServiceBinding(_username, _password, _serviceurl))
+            if (instance.GetServiceBinding(_username, _password, _serviceurl))
             {
                 FireLog("GetServiceBinding success");
 
-                if (!i.BindContactsFolder())
+                if (!instance.BindContactsFolder())
                 {
-                    r = "Test failed. Please check your credentials";
-                    FireLog("Test unsuccesfull: " + r);
+                    result = "Test failed. Please check your credentials";
+                    FireLog("Test unsuccesfull: " + result);
                 }
             }
             else
             {
-                r = "Communication failed. Please check your username and serviceurl settings.";
-                FireLog("Test unsuccesfull: " + r);
+                result = "Communication failed. Please check your username and serviceurl settings.";
+                FireLog("Test unsuccesfull: " + result);
             }
 
-            i.OnLog -= new LogEventHandler(OnLogExchangeWebServicesInstance);
+            instance.OnLog -= new LogEventHandler(OnLogExchangeWebServicesInstance);
 
-            return r;
+            return result;
         }
 
         private void OnProgressExchangeWebServicesInstance(int ExportIndex, int RecordCount)
