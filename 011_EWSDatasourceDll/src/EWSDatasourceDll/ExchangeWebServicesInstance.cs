@@ -237,9 +237,9 @@ namespace EWSDatasourceDll
                 ItemView view = new ItemView((_contactsfolder.TotalCount < (Count >= 1000 ? 1000 : Count) ? _contactsfolder.TotalCount : (Count >= 1000 ? 1000 : Count)));
                 view.Offset = offset;
                 PropertySet propSet = new PropertySet(BasePropertySet.FirstClassProperties);
-                ExtendedPropertyDefinition reminder = new ExtendedPropertyDefinition(0x0FFF, MapiPropertyType.Binary);
+                ExtendedPropertyDefinition entryIdProperty = new ExtendedPropertyDefinition(0x0FFF, MapiPropertyType.Binary);
                 propSet.Add(ItemSchema.StoreEntryId);
-                propSet.Add(reminder);
+                propSet.Add(entryIdProperty);
                 view.PropertySet = propSet;
                 FindItemsResults<Item> contactItems = _service.FindItems(WellKnownFolderName.Contacts, view);
 
@@ -283,7 +283,7 @@ namespace EWSDatasourceDll
                         byte[] bytes = null;
 
                         string entryId = "";
-                        if (contact.TryGetProperty(reminder, out bytes))
+                        if (contact.TryGetProperty(entryIdProperty, out bytes))
                         {
                             // Uppercase hex without separators. For example, bytes 0A FF give
                             // "0AFF".
