@@ -23,9 +23,9 @@ namespace EWSCOMServer
         public void Connect(string ConnectionString, bool KeepAlive)
         {
             Dictionary<string, string> args = new Dictionary<string, string>();
-            foreach (string argg in ConnectionString.Split(','))
+            foreach (string entry in ConnectionString.Split(','))
             {
-                string[] pair = argg.Split(new char[] { '=' }, 2);
+                string[] pair = entry.Split(new char[] { '=' }, 2);
                 args.Add(pair[0], pair[1]);
             }
 
