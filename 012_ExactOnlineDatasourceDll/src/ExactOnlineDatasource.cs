@@ -134,8 +134,7 @@ namespace ExactOnlineDatasourceDll
       List<EOLExportRecord> records = getEOLRecords(10000000);
       if (records == null)
         return null;
-      List<string> listRecords = ExactOnlineExportRecordListToString(records);
-      return listRecords;
+      return ExactOnlineExportRecordListToString(records);
     }
 
     public bool Test() {
