@@ -124,7 +124,7 @@ namespace ExactOnlineDatasourceDll
         /// <returns>CommaText, null when no token is set</returns>
         public string RequestData(int aCount)
         {
-            string errorMessage = "";
+            string commaText = "";
 
             FireLog("Start RequestData");
 
@@ -146,10 +146,9 @@ namespace ExactOnlineDatasourceDll
 
                 if (!String.IsNullOrEmpty(currentDivision))
                 {
-                    // The returned comma text ends up in errorMessage. It stays empty when the
-                    // test fails, there is no division or a request fails, so the caller gets ""
-                    // in those cases and null only when no token is set.
-                    errorMessage = instance.GetCommaText(aCount);
+                    // commaText stays empty when the test fails, there is no division or a request
+                    // fails, so the caller gets "" in those cases and null only when no token is set.
+                    commaText = instance.GetCommaText(aCount);
                 }
                 else
                 {
@@ -166,7 +165,7 @@ namespace ExactOnlineDatasourceDll
 
             FireLog("End RequestData");
 
-            return errorMessage;
+            return commaText;
         }
 
         /// <summary>
