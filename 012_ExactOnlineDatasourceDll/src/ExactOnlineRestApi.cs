@@ -53,8 +53,8 @@ namespace ExactOnlineDatasourceDll
             ExactOnlineRestInstance instance = new ExactOnlineRestInstance(_baseUri, _refreshtoken);
             // Instance events are relayed to this object's COM events, so a client sees one log
             // stream with timestamps added by FireLog.
-            instance.OnLog += new LogEventHandler(OnLogExactOnlineXmlInstance);
-            instance.OnProgress += new ProgressEventHandler(OnProgressExactOnlineXmlInstance);
+            instance.OnLog += new LogEventHandler(OnLogExactOnlineRestInstance);
+            instance.OnProgress += new ProgressEventHandler(OnProgressExactOnlineRestInstance);
 
             if (instance.Test())
             {
@@ -109,8 +109,8 @@ namespace ExactOnlineDatasourceDll
             // Removing with a new delegate still works because delegates with the same target and
             // method compare equal. Unhooking after the work means the instance sends no more
             // events once this call returns.
-            instance.OnProgress -= new ProgressEventHandler(OnProgressExactOnlineXmlInstance);
-            instance.OnLog -= new LogEventHandler(OnLogExactOnlineXmlInstance);
+            instance.OnProgress -= new ProgressEventHandler(OnProgressExactOnlineRestInstance);
+            instance.OnLog -= new LogEventHandler(OnLogExactOnlineRestInstance);
 
             FireLog("End ExportData");
 
@@ -135,8 +135,8 @@ namespace ExactOnlineDatasourceDll
             }
 
             ExactOnlineRestInstance instance = new ExactOnlineRestInstance(_baseUri, _refreshtoken);
-            instance.OnLog += new LogEventHandler(OnLogExactOnlineXmlInstance);
-            instance.OnProgress += new ProgressEventHandler(OnProgressExactOnlineXmlInstance);
+            instance.OnLog += new LogEventHandler(OnLogExactOnlineRestInstance);
+            instance.OnProgress += new ProgressEventHandler(OnProgressExactOnlineRestInstance);
 
             if (instance.Test())
             {
@@ -160,8 +160,8 @@ namespace ExactOnlineDatasourceDll
                 FireLog("Test failed");
             }
 
-            instance.OnProgress -= new ProgressEventHandler(OnProgressExactOnlineXmlInstance);
-            instance.OnLog -= new LogEventHandler(OnLogExactOnlineXmlInstance);
+            instance.OnProgress -= new ProgressEventHandler(OnProgressExactOnlineRestInstance);
+            instance.OnLog -= new LogEventHandler(OnLogExactOnlineRestInstance);
 
             FireLog("End RequestData");
 
@@ -217,7 +217,7 @@ namespace ExactOnlineDatasourceDll
             }
 
             ExactOnlineRestInstance instance = new ExactOnlineRestInstance(_baseUri, _refreshtoken);
-            instance.OnLog += new LogEventHandler(OnLogExactOnlineXmlInstance);
+            instance.OnLog += new LogEventHandler(OnLogExactOnlineRestInstance);
 
             if (instance.Test())
             {
@@ -236,7 +236,7 @@ namespace ExactOnlineDatasourceDll
                 result = "Unable to contact Exact Online API.";
             }
 
-            instance.OnLog -= new LogEventHandler(OnLogExactOnlineXmlInstance);
+            instance.OnLog -= new LogEventHandler(OnLogExactOnlineRestInstance);
 
             FireLog("End Test");
 
@@ -248,7 +248,7 @@ namespace ExactOnlineDatasourceDll
         /// </summary>
         /// <param name="ExportIndex"></param>
         /// <param name="RecordCount"></param>
-        void OnProgressExactOnlineXmlInstance(int ExportIndex, int RecordCount)
+        void OnProgressExactOnlineRestInstance(int ExportIndex, int RecordCount)
         {
             FireProgress(ExportIndex, RecordCount);
         }
@@ -257,7 +257,7 @@ namespace ExactOnlineDatasourceDll
         /// Redirect log event (pass to COM Event sink)
         /// </summary>
         /// <param name="Log">String to log</param>
-        void OnLogExactOnlineXmlInstance(string Log)
+        void OnLogExactOnlineRestInstance(string Log)
         {
             FireLog(Log);
         }
