@@ -107,8 +107,7 @@ namespace AfasOnlineDatasourceDll
             {
                 fields.Add(p.Name);
             }
-            string result = listToCommaText(fields);
-            return result;
+            return listToCommaText(fields);
         }
 
         private string getFieldMap()
@@ -116,8 +115,7 @@ namespace AfasOnlineDatasourceDll
             List<string> fields = new List<string>();
             foreach (string fm in fieldMap)
                 fields.Add(fm);
-            string result = listToCommaText(fields);
-            return result;
+            return listToCommaText(fields);
         }
 
 
@@ -147,10 +145,10 @@ namespace AfasOnlineDatasourceDll
             if (Count > 0)
             {
                 FireLog("Remaining amount of records: " + Count);
-                List<string> recordset2 = afasOnlineExportRecordsToString(getEasyLinkPersonenRecords());
-                FireLog("Found non-duplicate Persons: " + recordset2.Count);
+                List<string> PersonRecords = afasOnlineExportRecordsToString(getEasyLinkPersonenRecords());
+                FireLog("Found non-duplicate Persons: " + PersonRecords.Count);
 
-                records.AddRange(recordset2.Take(Count));
+                records.AddRange(PersonRecords.Take(Count));
             }//if
 
             return records;
@@ -178,10 +176,7 @@ namespace AfasOnlineDatasourceDll
             }
             // Duplicates are whole rows compared as text, so two contacts count as one only when
             // every column, ExportType included, matches exactly.
-            List<string> rtd = rt.Distinct().ToList();
-
-
-            return rtd;
+            return rt.Distinct().ToList();
         }
 
         private List<AfasOnlineExportRecord> getEasyLinkPersonenRecords()

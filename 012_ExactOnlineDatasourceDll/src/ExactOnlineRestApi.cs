@@ -53,8 +53,8 @@ namespace ExactOnlineDatasourceDll
             ExactOnlineRestInstance instance = new ExactOnlineRestInstance(_baseUri, _refreshtoken);
             // Instance events are relayed to this object's COM events, so a client sees one log
             // stream with timestamps added by FireLog.
-            instance.OnLog += new LogEventHandler(OnLogExactOnlineXmlInstance);
-            instance.OnProgress += new ProgressEventHandler(OnProgressExactOnlineXmlInstance);
+            instance.OnLog += new LogEventHandler(OnLogExactOnlineRestInstance);
+            instance.OnProgress += new ProgressEventHandler(OnProgressExactOnlineRestInstance);
 
             if (instance.Test())
             {
@@ -109,8 +109,8 @@ namespace ExactOnlineDatasourceDll
             // Removing with a new delegate still works because delegates with the same target and
             // method compare equal. Unhooking after the work means the instance sends no more
             // events once this call returns.
-            instance.OnProgress -= new ProgressEventHandler(OnProgressExactOnlineXmlInstance);
-            instance.OnLog -= new LogEventHandler(OnLogExactOnlineXmlInstance);
+            instance.OnProgress -= new ProgressEventHandler(OnProgressExactOnlineRestInstance);
+            instance.OnLog -= new LogEventHandler(OnLogExactOnlineRestInstance);
 
             FireLog("End ExportData");
 
@@ -124,7 +124,7 @@ namespace ExactOnlineDatasourceDll
         /// <returns>CommaText, null when no token is set</returns>
         public string RequestData(int aCount)
         {
-            string errorMessage = "";
+            string commaText = "";
 
             FireLog("Start RequestData");
 
@@ -135,8 +135,8 @@ namespace ExactOnlineDatasourceDll
             }
 
             ExactOnlineRestInstance instance = new ExactOnlineRestInstance(_baseUri, _refreshtoken);
-            instance.OnLog += new LogEventHandler(OnLogExactOnlineXmlInstance);
-            instance.OnProgress += new ProgressEventHandler(OnProgressExactOnlineXmlInstance);
+            instance.OnLog += new LogEventHandler(OnLogExactOnlineRestInstance);
+            instance.OnProgress += new ProgressEventHandler(OnProgressExactOnlineRestInstance);
 
             if (instance.Test())
             {
@@ -146,10 +146,9 @@ namespace ExactOnlineDatasourceDll
 
                 if (!String.IsNullOrEmpty(currentDivision))
                 {
-                    // The returned comma text ends up in errorMessage. It stays empty when the
-                    // test fails, there is no division or a request fails, so the caller gets ""
-                    // in those cases and null only when no token is set.
-                    errorMessage = instance.GetCommaText(aCount);
+                    // commaText stays empty when the test fails, there is no division or a request
+                    // fails, so the caller gets "" in those cases and null only when no token is set.
+                    commaText = instance.GetCommaText(aCount);
                 }
                 else
                 {
@@ -161,12 +160,12 @@ namespace ExactOnlineDatasourceDll
                 FireLog("Test failed");
             }
 
-            instance.OnProgress -= new ProgressEventHandler(OnProgressExactOnlineXmlInstance);
-            instance.OnLog -= new LogEventHandler(OnLogExactOnlineXmlInstance);
+            instance.OnProgress -= new ProgressEventHandler(OnProgressExactOnlineRestInstance);
+            instance.OnLog -= new LogEventHandler(OnLogExactOnlineRestInstance);
 
             FireLog("End RequestData");
 
-            return errorMessage;
+            return commaText;
         }
 
         /// <summary>
@@ -218,7 +217,7 @@ namespace ExactOnlineDatasourceDll
             }
 
             ExactOnlineRestInstance instance = new ExactOnlineRestInstance(_baseUri, _refreshtoken);
-            instance.OnLog += new LogEventHandler(OnLogExactOnlineXmlInstance);
+            instance.OnLog += new LogEventHandler(OnLogExactOnlineRestInstance);
 
             if (instance.Test())
             {
@@ -237,7 +236,7 @@ namespace ExactOnlineDatasourceDll
                 result = "Unable to contact Exact Online API.";
             }
 
-            instance.OnLog -= new LogEventHandler(OnLogExactOnlineXmlInstance);
+            instance.OnLog -= new LogEventHandler(OnLogExactOnlineRestInstance);
 
             FireLog("End Test");
 
@@ -249,7 +248,7 @@ namespace ExactOnlineDatasourceDll
         /// </summary>
         /// <param name="ExportIndex"></param>
         /// <param name="RecordCount"></param>
-        void OnProgressExactOnlineXmlInstance(int ExportIndex, int RecordCount)
+        void OnProgressExactOnlineRestInstance(int ExportIndex, int RecordCount)
         {
             FireProgress(ExportIndex, RecordCount);
         }
@@ -258,7 +257,7 @@ namespace ExactOnlineDatasourceDll
         /// Redirect log event (pass to COM Event sink)
         /// </summary>
         /// <param name="Log">String to log</param>
-        void OnLogExactOnlineXmlInstance(string Log)
+        void OnLogExactOnlineRestInstance(string Log)
         {
             FireLog(Log);
         }
