@@ -2,7 +2,6 @@ using System;
 using BravaLor.Datasource2;
 using Newtonsoft.Json;
 using CookComputing.XmlRpc;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace VELVOVIK2017DatasourceOdoo
@@ -82,18 +81,18 @@ namespace VELVOVIK2017DatasourceOdoo
                     {
                         this.databaseIdentifiers[0] = (int)this.results[counter];
                         XmlRpcStruct[] result = proxyRecords.GetRecord(this.mSettings.database, this.uid, this.mSettings.password, "res.partner", "read", this.databaseIdentifiers, listParams);
-                        string id = ((Hashtable)result[0])["id"].ToString();
-                        string aName = ((Hashtable)result[0])["name"].ToString();
-                        string aDisplayName = ((Hashtable)result[0])["display_name"].ToString();
-                        string mobile = ((Hashtable)result[0])["mobile"].ToString();
-                        string phone = ((Hashtable)result[0])["phone"].ToString();
+                        string id = result[0]["id"].ToString();
+                        string name = result[0]["name"].ToString();
+                        string displayName = result[0]["display_name"].ToString();
+                        string mobile = result[0]["mobile"].ToString();
+                        string phone = result[0]["phone"].ToString();
                         if (!string.IsNullOrEmpty(id))
                         {
                             // The server sends an unset field as the boolean false, which ToString
                             // turns into "False"; rows with neither number are skipped.
                             if(phone != "False" || mobile != "False")
                             {
-                                aList.Add(ContactRecords(id, aName, aDisplayName, phone, mobile));
+                                aList.Add(ContactRecords(id, name, displayName, phone, mobile));
                                 aIndex++;
 
                                 // Stop once the page is full; counter is advanced here because the
