@@ -245,12 +245,12 @@ namespace VELVOVIK2017DatasourceOdoo
             try
             {
                 // Empty array sent as the user-agent environment argument of authenticate.
-                string[] test = new string[0];
+                string[] userAgentEnv = new string[0];
                 Authentication proxyAuthentication = new Authentication()
                 {
                     Url = this.mSettings.url + "/xmlrpc/2/common"
                 };
-                object identifier = proxyAuthentication.GetID(this.mSettings.database, this.mSettings.user, this.mSettings.password, test);
+                object identifier = proxyAuthentication.GetID(this.mSettings.database, this.mSettings.user, this.mSettings.password, userAgentEnv);
 
                 FireLogEvent(TDatasourceLogLevelEnum.logDump, "Login result: " + identifier.ToString());
                 // A rejected login can come back as the boolean false, which this stores as

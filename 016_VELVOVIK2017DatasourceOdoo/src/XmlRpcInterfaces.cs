@@ -14,9 +14,9 @@ namespace VELVOVIK2017DatasourceOdoo
         /// attributed method.
         /// </summary>
         [XmlRpcMethod("authenticate")]
-        public object GetID(string db, string username, string password, string[] test)
+        public object GetID(string db, string username, string password, string[] userAgentEnv)
         {
-            return Invoke("GetID", new object[] { db, username, password, test });
+            return Invoke("GetID", new object[] { db, username, password, userAgentEnv });
         }
     }
 
