@@ -831,14 +831,14 @@ namespace VELVOVIK2017
             aCurrentUpdateTasks.Add(lCurrentUpdateTask);
           }
         }
-        foreach (TCurrentUpdateTask lCurrentUpdateTask in mCurrentPurgingDatasources)
+        foreach (TCurrentUpdateTask lPurgingTask in mCurrentPurgingDatasources)
         {
-          var lCurrentUpdateTask2 = new TCurrentUpdateTask()
+          TCurrentUpdateTask lCurrentUpdateTask = new TCurrentUpdateTask()
           {
-            IntegrationGuid = lCurrentUpdateTask.IntegrationGuid,
-            UpdateReference = lCurrentUpdateTask.UpdateReference
+            IntegrationGuid = lPurgingTask.IntegrationGuid,
+            UpdateReference = lPurgingTask.UpdateReference
           };
-          aCurrentUpdateTasks.Add(lCurrentUpdateTask2);
+          aCurrentUpdateTasks.Add(lCurrentUpdateTask);
         }
       }
     }
