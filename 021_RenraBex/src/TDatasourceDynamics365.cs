@@ -48,7 +48,7 @@ namespace RenraBex
                     AddDatasourceRowsAccounts(aList);
                     FireProgressInfoEvent(TDatasourceStatusEnum.Import, mAccountsIndex + mContactsIndex + mLeadsIndex, aTotal);
                     if (mAccountsDone) FireLogEvent(TDatasourceLogLevelEnum.info, $"Dynamics365 accounts query finished with {mAccountsIndex} items");
-                };
+                }
             }
             catch (Exception ex)
             {
