@@ -130,7 +130,7 @@ namespace RenraBex
             // The page number is derived from the records already read. For example, after 200
             // records the next page is 200 / 100 + 1 = 3. This only holds if every page before the
             // last had exactly 100 records, which the done check below guarantees, and if the
-            // count on line 107 stays the same.
+            // page count of 100 set below stays the same.
             query.PageInfo.PageNumber = mAccountsIndex / 100 + 1;
             query.PageInfo.Count = 100;
             query.PageInfo.ReturnTotalRecordCount = true;
