@@ -4,11 +4,11 @@ using BravaLor;
 
 namespace VELVOVIK2017DatasourceFuse5 {
   /// <summary>
-  /// Angabe der Einstellungen des Fuse5-Datenquellen-Plugins f√ºr den Pull vom Fuse5-System
+  /// Angabe der Einstellungen des Fuse5-Datenquellen-Plugins für den Pull vom Fuse5-System
   /// </summary>
   public class TFuse5DatasourceSettings {
     /// <summary>
-    /// Der ApiKey eines externen Anwenders f√ºr die API-Schnittstelle des Fuse5-Systems
+    /// Der ApiKey eines externen Anwenders für die API-Schnittstelle des Fuse5-Systems
     /// </summary>
     public String ApiKey { get; set; }
 
@@ -18,17 +18,17 @@ namespace VELVOVIK2017DatasourceFuse5 {
     public string Url { get; set; }
 
     /// <summary>
-    /// Flag, ob Accounts eingef√ºgt werden sollen
+    /// Flag, ob Accounts eingefügt werden sollen
     /// </summary>
     public bool IncludeAccounts { get; set; }
 
     /// <summary>
-    /// Flag, ob Contacts eingef√ºgt werden sollen
+    /// Flag, ob Contacts eingefügt werden sollen
     /// </summary>
     public bool IncludeContacts { get; set; }
 
     /// <summary>
-    /// Flag, ob Leads eingef√ºgt werden sollen
+    /// Flag, ob Leads eingefügt werden sollen
     /// </summary>
     public bool IncludeLeads { get; set; }
   }
