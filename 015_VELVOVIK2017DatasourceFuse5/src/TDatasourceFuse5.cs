@@ -144,7 +144,6 @@ namespace VELVOVIK2017DatasourceFuse5 {
         JToken lRows = GetFuse5ApiResponseData(lJResult);
         if (lRows["rows"] != null) {
           List<string> lSingleEntry = new List<string>();
-          List<string> lNumberEntry = new List<string>();
           foreach (var row in lRows["rows"]) {
             lSingleEntry.Clear();
             try {
@@ -221,7 +220,6 @@ namespace VELVOVIK2017DatasourceFuse5 {
         JToken lRows = GetFuse5ApiResponseData(lJResult);
         if (lRows["rows"] != null) {
           List<string> lSingleEntry = new List<string>();
-          List<string> lNumberEntry = new List<string>();
           foreach (var row in lRows["rows"]) {
             lSingleEntry.Clear();
             try {
