@@ -34,7 +34,7 @@ namespace Cloud.Crm.ExactOnline
 
             ServerAuthenticationSettings ServerSettings = new ServerAuthenticationSettings(baseUri, redirectUri, tokenEndPoint, null, authEndPoint);
 
-            ClientAuthenticationSettings ClientAuthSettings = new ClientAuthenticationSettings(clientId, "", clientSecret);
+            ClientAuthenticationSettings ClientAuthSettings = new ClientAuthenticationSettings(clientId, scope, clientSecret);
             this.Settings = new Settings(ServerSettings, ClientAuthSettings);
             RestRequestBuilder = new ExactOnlineRestRequestBuilder(baseUri);
 
